@@ -10,7 +10,6 @@ namespace dradaria.agent.module.asset {
   using System.Net.Sockets;
   using System.Text;
   using System.Text.RegularExpressions;
-  using NAAssetProbes;
   using Renci.SshNet;
 
   public partial class NAAssetScanner

@@ -60,7 +60,7 @@ namespace dradaria.agent.module.asset
                     logger.DebugFormat("Derived         SecurityFlag         [{0}] ", requestGetTest.SessionHandle.SecurityFlag);
                 }
 
-                if (requestGetTest.SessionHandle.SecurityFlag == SNMPv3SecurityOption.noAuthNoPriv)
+                if (requestGetTest.SessionHandle.SecurityFlag == SNMPv3SecurityOption.NoAuthNoPriv)
                 {
                     if (logger.IsDebugEnabled) {
                         logger.DebugFormat("noAuthNoPriv SecurityFlag [{0}] ", requestGetTest.SessionHandle.SecurityFlag);
@@ -68,7 +68,7 @@ namespace dradaria.agent.module.asset
                     requestGetTest.SessionHandle.AuthType = SNMPAuth.MD5;
                     requestGetTest.SessionHandle.PrivacyType = SNMPPriv.DES;
                 }
-                else if (requestGetTest.SessionHandle.SecurityFlag == SNMPv3SecurityOption.authNoPriv)
+                else if (requestGetTest.SessionHandle.SecurityFlag == SNMPv3SecurityOption.AuthNoPriv)
                 {
                     if (logger.IsDebugEnabled) {
                         logger.DebugFormat("authNoPriv SecurityFlag [{0}] ", requestGetTest.SessionHandle.SecurityFlag);
@@ -77,7 +77,7 @@ namespace dradaria.agent.module.asset
                     requestGetTest.SessionHandle.AuthPassword = trySnmpProperties.v3.snmpV3AuthPassword;
                     requestGetTest.SessionHandle.PrivacyType = SNMPPriv.DES;
                 }
-                else if (requestGetTest.SessionHandle.SecurityFlag == SNMPv3SecurityOption.authPriv)
+                else if (requestGetTest.SessionHandle.SecurityFlag == SNMPv3SecurityOption.AuthPriv)
                 {
                     logger.DebugFormat("authPriv SecurityFlag [{0}] ", requestGetTest.SessionHandle.SecurityFlag);
                     requestGetTest.SessionHandle.AuthType = checkAuthType(trySnmpProperties.v3.snmpV3AuthType);

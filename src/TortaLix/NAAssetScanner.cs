@@ -10,13 +10,11 @@ using SolarWinds.Net.SNMP;
 using System.Management;
 
 using dradaria.agent.framework;
-using dradaria.agent.framework.discovery;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.serverproxy;
 using System.Diagnostics;
 
 using dradaria.agent.probe;
-using dradaria.agent.framework.connectMC;
 
 using System.Management.Instrumentation;
 using System.Collections;

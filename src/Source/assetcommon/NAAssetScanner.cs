@@ -12,7 +12,6 @@ namespace dradaria.agent.module.asset
 	using Renci.SshNet;
 	using dradaria.agent.probe;
 	using dradaria.agent.framework.AssetDiscovery;
-	using dradaria.agent.assetscan.devicecategory;
 	using dradaria.agent.framework.wmi.common;
 	using dradaria.agent.framework;
 	using dradaria.agent.framework.util;

@@ -11,16 +11,12 @@ using System.Security;
 using System.Xml.Serialization;
 using System.DirectoryServices;
 using SolarWinds.Net.SNMP;
-using NAssetTag;
 using dradaria.agent.module.asset;
-using dradaria.agent.module.asset.AssetDiscovery;
 using dradaria.agent.module.asset.helpers;
 using dradaria.agent.probe;
-using dradaria.crypto;
 using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework.serverAPI;
 using dradaria.agent.framework.AssetDiscovery;
 using Renci.SshNet.Common;
 
@@ -123,7 +119,7 @@ namespace dradaria.agent.module.asset
 			{
 				RemoteExecutionWrapper.ExecuteOSDiscoveryScript(dictOSInfo, this.m_ipaddr.ToString(),
 																CredentialsConfig.Instance.AgentUserName,
-																CredentialsConfig.Instance.AgentPassword, this.logger);
+																CredentialsConfig.Instance.AgentPassword, logger);
 			}
 
             os = CimHelper.FindDataValue(dictOSInfo, CimHelper.REPORTEDOS);
@@ -588,7 +584,7 @@ namespace dradaria.agent.module.asset
             else if (!isEsx && !isMacOrLinuxDevice && RemoteExecutionWrapper.ExecuteNetworkDiscoveryScript(alNACs, alNetAdapters, this.m_ipaddr.ToString(),
                                                  CredentialsConfig.Instance.AgentUserName,
                                                  CredentialsConfig.Instance.AgentPassword,
-                                                 this.logger))
+                                                 logger))
             {
                 CompletePopulateNetwork(alNACs, alNetAdapters);
             }

@@ -8,14 +8,11 @@ using Microsoft.Win32;
 using log4net;
 using SolarWinds.Net.SNMP;
 using dradaria.agent.framework;
-using dradaria.agent.framework.strings;
 using dradaria.agent.framework.util;
-using dradaria.agent.framework.plugin.snmp;
 using dradaria.agent.probe;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.serverproxy;
 using System.Management;
-using NcentralAssetTag;
 using System.Linq;
 
 namespace dradaria.agent.module.asset

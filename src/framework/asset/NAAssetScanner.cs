@@ -1,23 +1,15 @@
 using log4net;
 using dradaria.agent.framework;
-using dradaria.agent.framework.authorized;
-using dradaria.agent.framework.nablecommon;
 using dradaria.agent.framework.rpc;
-using dradaria.agent.framework.store;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.wmi.common;
-using dradaria.agent.framework.wmi.extensions;
-using dradaria.agent.framework.wmi.extensions.impl;
 using dradaria.agent.module.common;
 using dradaria.agent.probe;
-using dradaria.core.util;
-using com.solarwinds.snmp;
 using System;
 using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using System.Security.Permissions;
-using dradaria.agent.framework.localAssetScanner;
 
 
 namespace dradaria.agent.module.asset

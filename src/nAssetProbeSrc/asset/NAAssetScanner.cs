@@ -534,7 +534,7 @@ namespace dradaria.agent.module.asset {
             if (this.scanCompleteHandler != null)
             {
                 NAAssetScannerCompleteEventArgs e = new NAAssetScannerCompleteEventArgs(this.m_ipaddr, flag ? "ok" : "nok");
-                this.scanCompleteHandler.Invoke((object)this, e);
+                this.scanCompleteHandler.Invoke(this, e);
             }
             if (this.m_Timer != null)
             {

@@ -6,16 +6,10 @@ using dradaria.agent.probe;
 using dradaria.agent.framework;
 using dradaria.agent.module.asset.util;
 using Renci.SshNet;
-using dradaria.agent.module.asset.util.linux;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.util;
-using NcentralAssetTag;
-using dradaria.agent.framework.xml;
 using dradaria.agent.framework.serverproxy;
 using Microsoft.Win32;
-using dradaria.agent.module.assetdiscovery.util;
-using SW.SNMP;
-using dradaria.raldalix.VSA.Discovery.Scan;
 
 namespace dradaria.agent.module.asset {
     public partial class NAAssetScanner {

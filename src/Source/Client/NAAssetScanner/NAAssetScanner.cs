@@ -3,14 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-using NcentralAssetTag;
 
 using dradaria.agent.framework;
 using dradaria.agent.framework.AssetDiscovery;
-using dradaria.agent.framework.exceptions;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
-using dradaria.agent.module.asset.ipscan;
 using dradaria.agent.probe;
 
 namespace dradaria.agent.module.asset

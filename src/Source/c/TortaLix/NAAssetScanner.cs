@@ -1,7 +1,6 @@
 using dradaria.agent.framework;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.util;
-using dradaria.agent.module.monitor;
 using dradaria.agent.probe;
 using dradaria.agent.probe.Helpers;
 using SolarWinds.Net.SNMP;

@@ -16,7 +16,6 @@ using dradaria.agent.framework;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework.Threading;
 using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework.crvresolver;
 using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.probe;
 using dradaria.agent.module.asset;

@@ -9,10 +9,8 @@ using System.IO;
 using System.DirectoryServices;
 using System.Security.Cryptography;
 using Microsoft.Win32;
-using com.solarwinds.snmp;
 using dradaria.agent.framework.util;
 using dradaria.agent.framework;
-using dradaria.agent.system;
 using System.Net.Sockets;
 
 namespace dradaria.agent.module.asset {
@@ -163,7 +161,8 @@ namespace dradaria.agent.module.asset {
         private enum NAScanEngineStatus {
             Untried,
             Succeeded,
-            Failed
+            Failed,
+            NotTried = Untried, NotStart = Untried, NoRun = Untried, NotScaned = Untried, Init = Untried, Unknown = Untried
         }
     }
 }

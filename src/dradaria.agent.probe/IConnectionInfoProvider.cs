@@ -1,0 +1,9 @@
+namespace dradaria.agent.probe
+{
+    /// <summary>
+    /// Connection details (credentials, ports) that a probe is handed.
+    /// </summary>
+    public interface IConnectionInfoProvider
+    {
+    }
+}
