@@ -13,6 +13,7 @@ namespace dradaria.agent.framework.util
     {
         private const string TIME_FORMAT = "yyyy-MM-dd HH:mm:ss";
         private static readonly string[] TIME_FORMATS = { "yyyyMMddHHmmss", "yyyyMMdd", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd", "M/d/yyyy", "M/d/yyyy H:mm:ss" };
+        internal const string ASSET_TAG_FILE = "NcentralAsset.xml";
 
         public static string GetCacheFolder()
         {
@@ -22,6 +23,14 @@ namespace dradaria.agent.framework.util
         public static string GetTempFolder()
         {
             return Path.GetTempPath();
+        }
+
+        /// <summary>
+        /// The agent's folder (setting AgentFolder, relative to the program's folder); it keeps the asset tag file.
+        /// </summary>
+        internal static string GetAgentFolder()
+        {
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AgentSettings.Get("AgentFolder", ".")));
         }
 
         /// <summary>
@@ -61,9 +70,24 @@ namespace dradaria.agent.framework.util
             return value == null ? string.Empty : value.ToString();
         }
 
+        /// <summary>
+        /// Copies the agent's asset tag file into the temp folder, where a probe finds it through ADMIN$\Temp;
+        /// true when the copy is there.
+        /// </summary>
         public static bool CopyAssetTagToWindowsTemp(IAgentLog logger)
         {
-            throw new NotImplementedException("Utility.CopyAssetTagToWindowsTemp comes with the asset tag issue");
+            string source = Path.Combine(GetAgentFolder(), ASSET_TAG_FILE);
+            string destination = Path.Combine(GetTempFolder(), ASSET_TAG_FILE);
+            try
+            {
+                if (File.Exists(source))
+                    FileIOHelper.CopySimple(null, source, destination, true);
+            }
+            catch (Exception e)
+            {
+                logger.ErrorFormat("Copying {0} to {1} failed: {2}", source, destination, e.Message);
+            }
+            return File.Exists(destination);
         }
     }
 }
