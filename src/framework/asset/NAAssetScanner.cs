@@ -357,7 +357,7 @@ namespace dradaria.agent.module.asset
 
                     CreateBackupExecUser.Execute(logger, ip, xa_account, xa_password, xa_instance, xa_database);
                     List<Dictionary<string, string>> lstbackupexec = BackupExecDiscovery.DoBackupExecDiscovery(logger, xa_instance, xa_account, xa_password, xa_database, ip);
-                    backupResults.Add(NABackupProbe.BACKUP_TYPES.BKUPEXEC, lstbackupexec);
+                    backupResults.Add(NABackupProbe.BACKUP_TYPES.EXEC, lstbackupexec);
                     hasBackupDetails = true;
 
                     if (logger.IsDebugEnabled)
