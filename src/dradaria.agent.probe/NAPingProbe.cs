@@ -23,6 +23,8 @@ namespace dradaria.agent.probe
                     return false;
                 Dictionary<PING_ATTRIBUTES, string> row = new Dictionary<PING_ATTRIBUTES, string>();
                 row[PING_ATTRIBUTES.IPAddress] = ip.ToString();
+                if (results == null)
+                    results = new Dictionary<PING_QUERIES, List<Dictionary<PING_ATTRIBUTES, string>>>();
                 results[PING_QUERIES.NetConfig] = new List<Dictionary<PING_ATTRIBUTES, string>> { row };
                 return true;
             }
