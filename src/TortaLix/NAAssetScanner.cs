@@ -16,7 +16,6 @@ using System.Diagnostics;
 
 using dradaria.agent.probe;
 
-using System.Management.Instrumentation;
 using System.Collections;
 using System.Collections.Generic;
 

@@ -1,13 +1,29 @@
-using System;
+using System.Text;
 using dradaria.agent.framework;
 
 namespace dradaria.agent.framework.AssetDiscovery
 {
     public static class DiscoveryUtil
     {
+        /// <summary>
+        /// An application's name as reported: without control characters, surrounding blanks or runs of blanks.
+        /// </summary>
         public static string CleanupApplicationDisplayName(string displayName, IAgentLog logger)
         {
-            throw new NotImplementedException("DiscoveryUtil comes with the Windows PC issue");
+            if (string.IsNullOrEmpty(displayName))
+                return string.Empty;
+            StringBuilder name = new StringBuilder();
+            foreach (char c in displayName.Trim())
+            {
+                if (char.IsControl(c))
+                    continue;
+                if (char.IsWhiteSpace(c) && name.Length > 0 && name[name.Length - 1] == ' ')
+                    continue;
+                name.Append(char.IsWhiteSpace(c) ? ' ' : c);
+            }
+            if (name.ToString() != displayName && logger.IsDebugEnabled)
+                logger.DebugFormat("CleanupApplicationDisplayName: [{0}] -> [{1}]", displayName, name);
+            return name.ToString();
         }
     }
 }

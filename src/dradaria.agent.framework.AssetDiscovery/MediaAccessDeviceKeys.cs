@@ -11,6 +11,7 @@ namespace dradaria.agent.framework.AssetDiscovery
             "Capabilities",
             "Capacity",
             "MediaType",
+            "Model",
             "SerialNumber"
         };
 

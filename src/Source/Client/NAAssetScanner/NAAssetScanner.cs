@@ -429,6 +429,7 @@ namespace dradaria.agent.module.asset
             if (PopulateWMIMAD(ref madRecords))
             {
                 PopulateWMIMADSerialNumber(ref madRecords);
+                CimHelper.AddCimDataTable(tCims, "MediaAccessDevice", MediaAccessDeviceKeys.FIELDS, MediaAccessDeviceKeys.KEYS, madRecords.ToArray(),false);
             }
             else
             {
@@ -461,7 +462,7 @@ namespace dradaria.agent.module.asset
                                         CimHelper.AddDataValue(madFieldValues, "Capabilities", values["Capabilities"]);
                                         // Set the media capacity to 0 if the value is not available
                                         CimHelper.AddDataValue(madFieldValues, "Capacity", String.IsNullOrEmpty(values["Size"]) ? "0" : values["Size"]);
-                                        CimHelper.AddDataValue(madFieldValues, "MediaType", values["Model"]);
+                                        CimHelper.AddDataValue(madFieldValues, "Model", values["Model"]);
                                         CimHelper.AddDataValue(madFieldValues, "MediaType", values["MediaType"]);
                                         // Add media type
                                         alMADs.Add(madFieldValues);
@@ -506,7 +507,6 @@ namespace dradaria.agent.module.asset
                     }
                     if (alMADs.Count > 0)
                     {
-                        CimHelper.AddCimDataTable(tCims, "MediaAccessDevice", MediaAccessDeviceKeys.FIELDS, MediaAccessDeviceKeys.KEYS, alMADs.ToArray(),false);
                         return true;
                     }
                 }

@@ -1,0 +1,49 @@
+// Stand-in for System.Management.ManagementPath: "\\server\namespace", "\\server\namespace:Class" or a
+// class name alone; no server means this machine (".").
+namespace System.Management
+{
+    public class ManagementPath
+    {
+        public ManagementPath(string path)
+        {
+            Path = path;
+            Server = ".";
+            NamespacePath = string.Empty;
+            ClassName = string.Empty;
+            string text = path ?? string.Empty;
+            if (text.StartsWith(@"\\"))
+            {
+                int end = text.IndexOf('\\', 2);
+                Server = end < 0 ? text.Substring(2) : text.Substring(2, end - 2);
+                text = end < 0 ? string.Empty : text.Substring(end + 1);
+            }
+            int colon = text.IndexOf(':');
+            if (colon >= 0)
+            {
+                NamespacePath = text.Substring(0, colon);
+                ClassName = text.Substring(colon + 1);
+            }
+            else if (text.IndexOf('\\') >= 0)
+            {
+                NamespacePath = text;
+            }
+            else
+            {
+                ClassName = text;
+            }
+        }
+
+        public string Path { get; private set; }
+
+        public string Server { get; private set; }
+
+        public string NamespacePath { get; private set; }
+
+        public string ClassName { get; private set; }
+
+        public override string ToString()
+        {
+            return Path;
+        }
+    }
+}
