@@ -39,7 +39,10 @@ namespace WindowsPc
                 {
                     NetworkStream stream = client.GetStream();
                     StreamReader reader = new StreamReader(stream, Encoding.UTF8);
-                    Dictionary<string, object> header = WmiWire.DecodeFields(reader.ReadLine() ?? string.Empty);
+                    string first = reader.ReadLine();
+                    if (first == null)
+                        return;
+                    Dictionary<string, object> header = WmiWire.DecodeFields(first);
                     Dictionary<string, object> parameters = WmiWire.DecodeFields(reader.ReadLine() ?? string.Empty);
                     StringBuilder answer = new StringBuilder();
                     try
