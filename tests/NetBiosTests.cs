@@ -16,9 +16,9 @@ namespace Tests
     {
         // the Windows PC stand-in on 127.0.0.2 (its Win32_ComputerSystem Name and Domain, its adapter's MACAddress)
         private const string PC = "127.0.0.2";
-        private const string PC_NAME = "WINPC01";
+        private const string PC_NAME = "DESKTOP-7QK2M4N";
         private const string PC_WORKGROUP = "WORKGROUP";
-        private const string PC_MAC = "00:1a:2b:3c:4d:5e";
+        private const string PC_MAC = "b0:7b:25:1e:4c:9a";
         // an address where only the test answers node-status requests
         private const string DEVICE = "127.0.0.9";
 
@@ -77,7 +77,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("WINPC01", "Microsoft Windows 10 Pro", "10.0 (19045)", "Service Pack 1")]
+        [InlineData("DESKTOP-7QK2M4N", "Microsoft Windows 10 Pro", "10.0 (19045)", "Service Pack 1")]
         [InlineData("NASBOX01", "Samba 4.17", "4.17.12", "")]
         public void NetBiosNameFindsTheOsInActiveDirectory(string name, string os, string version, string servicePack)
         {

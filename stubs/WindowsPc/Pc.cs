@@ -41,6 +41,19 @@ namespace WindowsPc
             get { return (string)m_namespaces[@"root\cimv2"]["Win32_ComputerSystem"][0]["Name"]; }
         }
 
+        public string Domain
+        {
+            get { return (string)m_namespaces[@"root\cimv2"]["Win32_ComputerSystem"][0]["Domain"]; }
+        }
+
+        /// <summary>
+        /// The MAC of the PC's IP-enabled adapter.
+        /// </summary>
+        public string MACAddress
+        {
+            get { return (string)m_namespaces[@"root\cimv2"]["Win32_NetworkAdapterConfiguration"].First(a => Convert.ToBoolean(a["IPEnabled"]))["MACAddress"]; }
+        }
+
         public static Pc Load(string file)
         {
             Pc pc = new Pc();

@@ -2,6 +2,7 @@
 // instances) on TCP 135 with the plain protocol of the System.Management stand-in (stubs/Stubs/System.Management),
 // from one description file of the PC (windows10.json beside the program, or the file named on the command line),
 // and refuses a user or password the PC does not know. What is written is kept for the rest of the run.
+// It also answers NetBIOS node-status requests on UDP 137 (NetBiosNameService) with its name, domain and MAC.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,7 @@ namespace WindowsPc
             Pc pc = Pc.Load(file);
             TcpListener listener = new TcpListener(ADDRESS, WmiWire.PORT);
             listener.Start();
+            NetBiosNameService.Start(ADDRESS, pc.Name, pc.Domain, pc.MACAddress);
             Console.WriteLine("Windows PC {0} answers WMI on {1}:{2} from {3}", pc.Name, ADDRESS, WmiWire.PORT, file);
             while (true)
             {
