@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
@@ -44,6 +45,24 @@ namespace Tests
             return Directory.GetFiles(outbox).Where(f => !before.Contains(f)).OrderBy(f => f)
                 .Select(f => { using (StreamReader r = new StreamReader(f)) return (DTOResponse)serializer.Deserialize(r); })
                 .ToList();
+        }
+
+        /// <summary>
+        /// Runs the action with another value of a setting in agent.config, which is read at each use.
+        /// </summary>
+        public static void WithSetting(string key, string value, Action action)
+        {
+            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "agent.config");
+            string original = File.ReadAllText(path);
+            File.WriteAllText(path, Regex.Replace(original, "(key=\"" + key + "\" value=\")[^\"]*", "${1}" + value));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                File.WriteAllText(path, original);
+            }
         }
 
         /// <summary>

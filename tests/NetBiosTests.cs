@@ -25,10 +25,7 @@ namespace Tests
         [Fact]
         public void WrongWmiPasswordFindsThePcThroughNetBios()
         {
-            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "agent.config");
-            string settings = File.ReadAllText(config);
-            File.WriteAllText(config, settings.Replace("key=\"AgentPassword\" value=\"", "key=\"AgentPassword\" value=\"wrong"));
-            try
+            Job.WithSetting("AgentPassword", "wrong", () =>
             {
                 var asset = Assert.Single(new Job(PC).Run().SelectMany(r => r.Assets));
 
@@ -40,11 +37,7 @@ namespace Tests
                 Assert.Equal(new[] { "NetBios port 137 accessible; " }, Job.Values(asset, "cimdiscoveryhealth", "netbiosresult"));
                 // the OS from the Active Directory stand-in, where the PC's computer object has it
                 Assert.Equal(new[] { "Microsoft Windows 10 Pro" }, Job.Values(asset, "OperatingSystem", "ReportedOS"));
-            }
-            finally
-            {
-                File.WriteAllText(config, settings);
-            }
+            });
         }
 
         [Theory]

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using dradaria.agent.framework;
 using Xunit;
 
 namespace Tests
@@ -14,6 +16,18 @@ namespace Tests
             Assert.True(last.Complete);
             Assert.Equal(7, last.JobId);
             Assert.Empty(last.Assets);
+        }
+
+        [Fact]
+        public void ScanOutlivingMaxThreadLiveTimeIsStopped()
+        {
+            // 127.0.0.9 answers ping (loopback): a scan that runs its course submits it
+            List<DTOResponse> responses = null;
+            Job.WithSetting("MaxThreadLiveTime", "0", () => responses = new Job("127.0.0.9").Run());
+
+            Assert.Empty(responses.SelectMany(r => r.Assets));
+            Assert.True(responses.Last().Complete);
+            Assert.Single(new Job("127.0.0.9").Run().SelectMany(r => r.Assets));
         }
 
         [Fact]

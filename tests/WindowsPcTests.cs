@@ -50,7 +50,7 @@ namespace Tests
         public void WrongPasswordFailsTheWmiScan()
         {
             List<DTOResponse> responses = null;
-            WithPassword("wrong", () => responses = new Job("127.0.0.2").Run());
+            Job.WithSetting("AgentPassword", "wrong", () => responses = new Job("127.0.0.2").Run());
 
             Assert.True(responses.Last().Complete);
             // Whatever a fallback finds, nothing of it comes from WMI.
@@ -67,7 +67,7 @@ namespace Tests
         [InlineData("wrong", false)]
         public void PrecheckTellsWhetherWmiAndRegistryAnswer(string password, bool accessible)
         {
-            WithPassword(password, () =>
+            Job.WithSetting("AgentPassword", password, () =>
             {
                 var scanner = new NAAssetScanner(IPAddress.Parse("127.0.0.2"), new T_DiscoverService[0], new ArrayList(),
                                                  new Hashtable { { "SNMPEnabled", "false" } }, "Immediate", false);
@@ -186,24 +186,6 @@ namespace Tests
         private static T Invoke<T>(NAAssetScanner scanner, string method, object[] args)
         {
             return (T)typeof(NAAssetScanner).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(scanner, args);
-        }
-
-        /// <summary>
-        /// Runs the action with another AgentPassword in the settings file, which is read at each use.
-        /// </summary>
-        private static void WithPassword(string password, Action action)
-        {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "agent.config");
-            string original = File.ReadAllText(path);
-            File.WriteAllText(path, Regex.Replace(original, "(key=\"AgentPassword\" value=\")[^\"]*", "${1}" + password));
-            try
-            {
-                action();
-            }
-            finally
-            {
-                File.WriteAllText(path, original);
-            }
         }
     }
 }
