@@ -83,7 +83,7 @@ namespace dradaria.agent.module.asset
                     requestGetTest.SessionHandle.AuthType = checkAuthType(trySnmpProperties.v3.snmpV3AuthType);
                     requestGetTest.SessionHandle.AuthPassword = trySnmpProperties.v3.snmpV3AuthPassword;
                     requestGetTest.SessionHandle.PrivacyType = checkEncruptType(trySnmpProperties.v3.snmpV3EncryptionType);
-                    requestGetTest.SessionHandle.PrivacyPassword = trySnmpProperties.v3.snmpV3EncryptionPassword;
+                    requestGetTest.SessionHandle.EncryptionPassword = trySnmpProperties.v3.snmpV3EncryptionPassword;
                 }
                 else {
                     if (logger.IsDebugEnabled) {

@@ -637,7 +637,7 @@ namespace dradaria.agent.module.asset
                 }
                 else if (encrruptType.Equals("DES 56", StringComparison.OrdinalIgnoreCase))
                 {
-                    return SolarWinds.Net.SNMP.SNMPPriv.DES56;
+                    return SolarWinds.Net.SNMP.SNMPPriv.DES;
                 }
                 else if (encrruptType.Equals("AES 128", StringComparison.OrdinalIgnoreCase))
                 {
