@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using dradaria.agent.framework;
 using dradaria.agent.module.asset;
@@ -37,6 +38,41 @@ namespace Tests
             string fileTag = ReadXmlTag(TagFile, "/NcentralAsset", "NcentralAssetTag");
             Assert.Equal(52, fileTag.Length);
             Assert.Equal(fileTag, ReadXmlTag(Path.Combine(Path.GetTempPath(), "NcentralAsset.xml"), "/NcentralAsset", "NcentralAssetTag"));
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PcScanReportsItsOwnTagOrTagsThePc(bool pcHasTag)
+        {
+            string own = PcTag(new Dictionary<string, string>());
+            Assert.Equal(52, own.Length);
+            if (!pcHasTag)
+                PcTag(new Dictionary<string, string> { { "wmi", "" }, { "registry", "" } });
+            try
+            {
+                var job = new Job("127.0.0.2");
+                job.Properties["NcentralAssetTaggingEnabled"] = "true";
+                var asset = Assert.Single(job.Run().SelectMany(r => r.Assets));
+
+                string reported = Assert.Single(asset.KeyValuePairs, p => p.Key == "NcentralTag").Value;
+                Assert.Equal(52, reported.Length);
+                Assert.Equal(pcHasTag, reported == own);
+                Assert.Equal(reported, PcTag(new Dictionary<string, string>()));
+            }
+            finally
+            {
+                PcTag(new Dictionary<string, string> { { "wmi", own }, { "registry", own } });
+            }
+        }
+
+        /// <summary>
+        /// Writes the given tags on the Windows PC stand-in and returns its WMI tag.
+        /// </summary>
+        private static string PcTag(Dictionary<string, string> values)
+        {
+            using (var remote = new NcentralAssetTagRemote(Log, CredentialsConfig.Instance.AgentUserName, CredentialsConfig.Instance.AgentPassword, "127.0.0.2"))
+                return remote.CreateNcentralAssetTagRemote(values, true)["wmi"];
         }
 
         [Theory]

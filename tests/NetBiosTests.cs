@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using dradaria.agent.framework;
 using dradaria.agent.probe;
+using dradaria.agent.framework.serverproxy;
 using Xunit;
 
 namespace Tests
@@ -33,6 +34,7 @@ namespace Tests
                 Assert.Equal(new[] { PC_WORKGROUP }, Job.Values(asset, "ComputerSystem", "Domain"));
                 Assert.Equal(new[] { PC_MAC }, Job.Values(asset, "NetworkAdapter", "MACAddress"));
                 Assert.Equal(new[] { "False" }, Job.Values(asset, "cimdiscoveryhealth", "wmi"));
+                Assert.DoesNotContain(asset.KeyValuePairs ?? new T_KeyValuePair[0], p => p.Key == "NcentralTag");
                 Assert.Equal(new[] { "True" }, Job.Values(asset, "cimdiscoveryhealth", "netbios"));
                 Assert.Equal(new[] { "NetBios port 137 accessible; " }, Job.Values(asset, "cimdiscoveryhealth", "netbiosresult"));
                 // the OS from the Active Directory stand-in, where the PC's computer object has it

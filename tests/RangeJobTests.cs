@@ -1,6 +1,12 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using dradaria.agent.framework;
+using dradaria.agent.framework.serverproxy;
+using dradaria.agent.framework.Threading;
+using dradaria.agent.module.asset;
 using Xunit;
 
 namespace Tests
@@ -18,16 +24,21 @@ namespace Tests
             Assert.Empty(last.Assets);
         }
 
-        [Fact]
-        public void ScanOutlivingMaxThreadLiveTimeIsStopped()
+        [Theory]
+        [InlineData(11, "timeout")]
+        [InlineData(0, null)]
+        public void ScanStepOutlivingMaxThreadLiveTimeTimesOut(int minutesAgo, string status)
         {
-            // 127.0.0.9 answers ping (loopback): a scan that runs its course submits it
-            List<DTOResponse> responses = null;
-            Job.WithSetting("MaxThreadLiveTime", "0", () => responses = new Job("127.0.0.9").Run());
+            // MaxThreadLiveTime is 10 minutes in agent.config; the timer measures the step running now
+            var scanner = new NAAssetScanner(IPAddress.Parse("127.0.0.8"), new T_DiscoverService[0], new ArrayList(),
+                                             new Hashtable { { "SNMPEnabled", "false" } }, "Immediate");
+            scanner.m_workItemInfo = new NASWorkItemInfo { ExecutionTimestamp = DateTime.Now.AddMinutes(-minutesAgo) };
+            string raised = null;
+            scanner.OnNAAssetScannerComplete += (sender, args) => raised = args.Status;
 
-            Assert.Empty(responses.SelectMany(r => r.Assets));
-            Assert.True(responses.Last().Complete);
-            Assert.Single(new Job("127.0.0.9").Run().SelectMany(r => r.Assets));
+            scanner.OnTimerEvent(null);
+
+            Assert.Equal(status, raised);
         }
 
         [Fact]

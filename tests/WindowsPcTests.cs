@@ -46,22 +46,6 @@ namespace Tests
                 Assert.Contains(asset.CimData, c => c.CimTableName == table && c.CimRecords.Length > 0);
         }
 
-        [Fact]
-        public void WrongPasswordFailsTheWmiScan()
-        {
-            List<DTOResponse> responses = null;
-            Job.WithSetting("AgentPassword", "wrong", () => responses = new Job("127.0.0.2").Run());
-
-            Assert.True(responses.Last().Complete);
-            // Whatever a fallback finds, nothing of it comes from WMI.
-            foreach (T_AssetData asset in responses.SelectMany(r => r.Assets))
-            {
-                Assert.DoesNotContain(asset.KeyValuePairs ?? new T_KeyValuePair[0], p => p.Key == "NcentralTag");
-                Assert.DoesNotContain("Microsoft Windows 10 Pro", Job.Values(asset, "OperatingSystem", "ReportedOS"));
-                Assert.Equal(new[] { "False" }, Job.Values(asset, "cimdiscoveryhealth", "wmi"));
-            }
-        }
-
         [Theory]
         [InlineData("Passw0rd!", true)]
         [InlineData("wrong", false)]

@@ -355,12 +355,12 @@ namespace dradaria.agent.module.asset
 							NASWorkItemInfo workItemInfo = new NASWorkItemInfo();
 							scanner.m_workItemInfo = workItemInfo;
 
-							smartThreadPool.QueueWorkItem(workItemInfo, scanner.Scan);
-
 							lock (m_scanJobs.SyncRoot)
 							{
 								m_scanJobs.Add(scanIp, scanner);
 							}
+							smartThreadPool.QueueWorkItem(workItemInfo, scanner.Scan);
+
 						}
 
 						// Wait till all jobs are done
