@@ -1,6 +1,6 @@
-// Stand-in for System.Management.ManagementDateTimeConverter: converts between DateTime and the DMTF
-// date-time text of WMI, "yyyyMMddHHmmss.ffffff" followed by the sign and minutes of the offset from UTC
-// ("*" marks a field the source left out).
+// Stand-in for System.Management.ManagementDateTimeConverter: turns the DMTF date-time text of WMI,
+// "yyyyMMddHHmmss.ffffff" followed by the sign and minutes of the offset from UTC ("*" marks a field the source
+// left out), into a DateTime.
 using System.Globalization;
 
 namespace System.Management
@@ -21,16 +21,6 @@ namespace System.Management
                 return DateTime.SpecifyKind(date, DateTimeKind.Local);
             int offset = Field(dmtfDate, 22, 3, 0) * (dmtfDate[21] == '-' ? -1 : 1);
             return DateTime.SpecifyKind(date.AddMinutes(-offset), DateTimeKind.Utc).ToLocalTime();
-        }
-
-        /// <summary>
-        /// The DMTF text of a time, with the offset from UTC of this machine at that time (0 for a UTC time).
-        /// </summary>
-        public static string ToDmtfDateTime(DateTime date)
-        {
-            int offset = date.Kind == DateTimeKind.Utc ? 0 : (int)TimeZoneInfo.Local.GetUtcOffset(date).TotalMinutes;
-            return date.ToString("yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture) + (offset < 0 ? "-" : "+")
-                + Math.Abs(offset).ToString("000", CultureInfo.InvariantCulture);
         }
 
         private static int Field(string text, int start, int length, int missing)
