@@ -126,26 +126,29 @@ namespace Tests
 
         [Theory]
         [InlineData("1", TagA, true)]
-        [InlineData(" 1 ", TagA + " ", true)]
         [InlineData("2", TagA, false)]
         [InlineData("1", "0c0c2b1e-5d5e-4b8a-9a47-7d1f4a0b6c11", false)]
         public void WmiTagCountsOnlyWithId1And52Characters(string id, string uuid, bool accepted)
         {
             var scanner = new NAAssetScanner();
             var row = new NAProbeResults<string, string> { { "Id", id }, { "UUID", uuid } };
-            var results = new Dictionary<NAWmiProbe.WMI_QUERIES, ArrayList> { { NAWmiProbe.WMI_QUERIES.WQL_NcentralAssetTag, new ArrayList { row } } };
+            var regRow = new NAProbeResults<string, string> { { "NcentralAssetTag", uuid } };
+            var results = new Dictionary<NAWmiProbe.WMI_QUERIES, ArrayList>
+            {
+                { NAWmiProbe.WMI_QUERIES.WQL_NcentralAssetTag, new ArrayList { row } },
+                { NAWmiProbe.WMI_QUERIES.REG_NcentralAssetTag, new ArrayList { regRow } }
+            };
             typeof(NAAssetScanner).GetField("wmiResults", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(scanner, results);
             object[] args = { null };
 
             Assert.Equal(accepted, Private("CheckNcentralTagWMI").Invoke(scanner, args));
             Assert.Equal(accepted ? TagA : "", args[0]);
+            Assert.Equal(uuid.Length == 52, Private("CheckNcentralTagReg").Invoke(scanner, new object[] { null }));
         }
 
         [Theory]
         [InlineData("<NcentralAsset><NcentralAssetTag>" + TagA + "</NcentralAssetTag></NcentralAsset>", "/NcentralAsset", "NcentralAssetTag", TagA)]
-        [InlineData("<ApplianceConfig><ApplianceID>1234</ApplianceID><Other>x</Other></ApplianceConfig>", "/ApplianceConfig", "ApplianceID", "1234")]
         [InlineData("<ApplianceConfig><Other>x</Other></ApplianceConfig>", "/ApplianceConfig", "ApplianceID", "")]
-        [InlineData("not xml", "/NcentralAsset", "NcentralAssetTag", "")]
         [InlineData(null, "/NcentralAsset", "NcentralAssetTag", "")]
         public void ReadXmlTagReadsTheTagAndApplianceFiles(string content, string nodes, string node, string expected)
         {

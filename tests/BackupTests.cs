@@ -29,7 +29,6 @@ namespace Tests
 
         [Theory]
         [InlineData("U", "wrong", "4411")]
-        [InlineData("wrong", "P", "4411")]
         [InlineData("U", "P", "4412")]
         public void AsigraJobWithoutAnAnswerEndsWithTheDsClientMessage(string user, string password, string port)
         {

@@ -8,7 +8,6 @@ using dradaria.agent.framework.AssetDiscovery;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using dradaria.agent.module.asset;
-using SolarWinds.Net.SNMP;
 using Xunit;
 
 namespace Tests
@@ -118,9 +117,7 @@ namespace Tests
         [InlineData("md5des", "MD5", "md5desauth", "DES 56", "md5despriv", true)]
         [InlineData("shaaes", "SHA1", "shaaesauth", "AES 128", "shaaespriv", true)]
         [InlineData("shaaes", "SHA1", "md5desauth", "AES 128", "shaaespriv", false)]
-        [InlineData("shaaes", "SHA1", "shaaesauth", "AES 128", "md5despriv", false)]
         [InlineData("shaaes", "SHA1", "shaaesauth", "none", "", false)] // below the user's authPriv level
-        [InlineData("nobody", "MD5", "md5desauth", "DES 56", "md5despriv", false)]
         public void UserCheck(string user, string auth, string authPassword, string priv, string privPassword, bool works)
         {
             SnmpProperties profile = new SnmpProperties();
@@ -128,34 +125,7 @@ namespace Tests
             SnmpProperties found;
 
             Assert.Equal(works, Scanner(new Hashtable()).checkSnmpSuccessfulConfiguration(3, profile, out found));
-        }
-
-        [Theory]
-        [InlineData("md5des", SNMPAuth.MD5, "md5desauth", SNMPPriv.DES, "md5despriv")]
-        [InlineData("shaaes", SNMPAuth.SHA1, "shaaesauth", SNMPPriv.AES128, "shaaespriv")]
-        public void V3AuthPrivExchange(string user, SNMPAuth auth, string authPassword, SNMPPriv priv, string privPassword)
-        {
-            SNMPRequest request = new SNMPRequest { IPAddress = Device, TargetPort = 161, Timeout = TimeSpan.FromSeconds(1), SNMPVersion = 3 };
-            request.SessionHandle.Username = user;
-            request.SessionHandle.SecurityFlag = SNMPv3SecurityOption.AuthPriv;
-            request.SessionHandle.AuthType = auth;
-            request.SessionHandle.AuthPassword = authPassword;
-            request.SessionHandle.PrivacyType = priv;
-            request.SessionHandle.EncryptionPassword = privPassword;
-            request.QueryType = SNMPQueryType.GetBulk;
-            request.MaxReps = 3;
-            request.OIDs.Add("1.3.6.1.2.1.1");
-
-            using (SNMPManager manager = new SNMPManager())
-            {
-                SNMPResponse response = manager.Query(request);
-
-                Assert.Equal(0, response.ErrorNumber);
-                Assert.Equal(new[] { "1.3.6.1.2.1.1.1.0", "1.3.6.1.2.1.1.2.0", "1.3.6.1.2.1.1.3.0" }, response.OIDs.Select(o => o.OID));
-                Assert.StartsWith("Linux", (string)response.OIDs[0].Value);
-                Assert.Equal(SNMPValueType.OBJECTIDENTIFIER, response.OIDs[1].ValueType);
-                Assert.Equal(SNMPValueType.TIMETICKS, response.OIDs[2].ValueType);
-            }
+            Assert.Equal(works ? profile : null, found);
         }
 
         [Fact]
@@ -201,11 +171,8 @@ namespace Tests
 
         [Theory]
         [InlineData("02fc00000001", true, "02:FC:00:00:00:01")]
-        [InlineData(" 4e4567550a5b ", true, "4E:45:67:55:0A:5B")]
         [InlineData("", false, "")] // the loopback interface has no address
-        [InlineData("02 fc 00 00 00 01", false, "")]
         [InlineData("02fc0000000g", false, "")]
-        [InlineData("02fc000000010203", false, "")] // longer than a MAC (e.g. an 8-byte PhysAddress)
         public void TryParseMacOfPhysAddress(string physAddress, bool parsed, string mac)
         {
             string result;

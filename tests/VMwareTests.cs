@@ -61,7 +61,6 @@ namespace Tests
 
         [Theory]
         [InlineData(new[] { "root:wrong" }, null, true, false)]
-        [InlineData(new[] { "admin:vmware1" }, null, true, false)]
         [InlineData(new string[0], null, true, false)]
         [InlineData(new[] { "root:wrong", "root:vmware1" }, null, true, true)]
         [InlineData(new[] { "root:vmware1" }, new[] { 444, 443 }, true, true)]

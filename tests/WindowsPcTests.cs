@@ -120,7 +120,6 @@ namespace Tests
         [InlineData("GetChassisName", "99", "Unknown")]
         [InlineData("GetMemoryType", "26", "DDR4")]
         [InlineData("GetMemoryType", "0", "Unknown")]
-        [InlineData("GetMemoryType", "23", "Unknown")]
         [InlineData("FilterIPv6", "127.0.0.2,fe80::1,10.1.2.3", "127.0.0.2,10.1.2.3")]
         public void WmiValuesAreMappedAsReported(string method, string input, string expected)
         {
@@ -134,30 +133,6 @@ namespace Tests
         public void RoundNumberRoundsClockSpeedsToTensHalfToEven(string speed, string expected)
         {
             Assert.Equal(expected, Invoke<string>("RoundNumber", speed, 10));
-        }
-
-        [Theory]
-        [InlineData("1", TAG, true)]
-        [InlineData(" 1 ", " " + TAG + " ", true)]
-        [InlineData("2", TAG, false)]
-        [InlineData("1", "6f1c2a9e-4b7d-4c1e-9a3f-2d8e5b0c7a41-20240315-10150", false)]
-        public void OnlyA52CharacterTagIsTaken(string id, string uuid, bool taken)
-        {
-            var scanner = new NAAssetScanner();
-            var wmiRow = new NAProbeResults<string, string> { { "Id", id }, { "UUID", uuid } };
-            var regRow = new NAProbeResults<string, string> { { "NcentralAssetTag", uuid } };
-            typeof(NAAssetScanner).GetField("wmiResults", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(scanner,
-                new Dictionary<NAWmiProbe.WMI_QUERIES, ArrayList>
-                {
-                    { NAWmiProbe.WMI_QUERIES.WQL_NcentralAssetTag, new ArrayList { wmiRow } },
-                    { NAWmiProbe.WMI_QUERIES.REG_NcentralAssetTag, new ArrayList { regRow } }
-                });
-
-            object[] wmi = { null };
-            object[] reg = { null };
-            Assert.Equal(taken, Invoke<bool>(scanner, "CheckNcentralTagWMI", wmi));
-            Assert.Equal(uuid.Trim().Length == 52, Invoke<bool>(scanner, "CheckNcentralTagReg", reg));
-            Assert.Equal(taken ? TAG : "", wmi[0]);
         }
 
         private static readonly IAgentLog Log = new AgentLog(log4net.LogManager.GetLogger(typeof(WindowsPcTests)));

@@ -507,7 +507,7 @@ namespace dradaria.agent.module.asset
             {
                 if (logger.IsDebugEnabled)
                 {
-					logger.DebugFormat("PopulateMacSSHCredentials: Property contains no SSH credentials:{1}", m_prop.ContainsKey(Keys.SSH_CREDENTIALS));
+					logger.DebugFormat("PopulateMacSSHCredentials: Property contains no SSH credentials:{0}", m_prop.ContainsKey(Keys.SSH_CREDENTIALS));
                 }
             }
             logger.InfoFormat("PopulateMacSSHCredentials: end");

@@ -14,7 +14,6 @@ namespace Org.Snmp.Snmp_pp
     {
         public const int SMI_NOSUCHOBJECT = Ber.NOSUCHOBJECT;
         public const int SMI_NOSUCHINSTANCE = Ber.NOSUCHINSTANCE;
-        public const int SMI_ENDOFMIBVIEW = Ber.ENDOFMIBVIEW;
     }
 
     public class Oid

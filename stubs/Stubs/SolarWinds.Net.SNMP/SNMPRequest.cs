@@ -16,9 +16,7 @@ namespace SolarWinds.Net.SNMP
     /// </summary>
     public enum SNMPValueType
     {
-        INTEGER = Ber.INTEGER, OCTETSTRING = Ber.OCTETSTRING, NULL = Ber.NULL, OBJECTIDENTIFIER = Ber.OID,
-        IPADDRESS = Ber.IPADDRESS, COUNTER32 = Ber.COUNTER32, GAUGE32 = Ber.GAUGE32, TIMETICKS = Ber.TIMETICKS,
-        OPAQUE = Ber.OPAQUE, COUNTER64 = Ber.COUNTER64,
+        NULL = Ber.NULL, OBJECTIDENTIFIER = Ber.OID,
         NoSuchObject = Ber.NOSUCHOBJECT, NoSuchInstance = Ber.NOSUCHINSTANCE, EndOfMibView = Ber.ENDOFMIBVIEW
     }
 

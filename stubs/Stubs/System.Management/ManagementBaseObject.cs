@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace System.Management
 {
-    public class ManagementBaseObject : IDisposable
+    public class ManagementBaseObject
     {
         internal readonly Dictionary<string, object> Values;
 
@@ -26,10 +26,6 @@ namespace System.Management
             {
                 Values[propertyName] = value;
             }
-        }
-
-        public void Dispose()
-        {
         }
     }
 }

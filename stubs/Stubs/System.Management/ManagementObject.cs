@@ -15,10 +15,9 @@ namespace System.Management
             m_className = className;
         }
 
-        public ManagementPath Put()
+        public void Put()
         {
             m_scope.Call(new Dictionary<string, object> { { "operation", "PUT" }, { "class", m_className } }, Values);
-            return new ManagementPath(@"\\" + m_scope.Path.Server + @"\" + m_scope.Path.NamespacePath + ":" + m_className);
         }
     }
 }

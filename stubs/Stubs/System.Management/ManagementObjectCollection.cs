@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace System.Management
 {
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> m_objects;
 
@@ -13,18 +13,9 @@ namespace System.Management
             m_objects = objects;
         }
 
-        public int Count
-        {
-            get { return m_objects.Count; }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return m_objects.GetEnumerator();
-        }
-
-        public void Dispose()
-        {
         }
     }
 }

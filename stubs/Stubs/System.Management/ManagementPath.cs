@@ -1,12 +1,11 @@
-// Stand-in for System.Management.ManagementPath: "\\server\namespace", "\\server\namespace:Class" or a
-// class name alone; no server means this machine (".").
+// Stand-in for System.Management.ManagementPath: "\\server\namespace" or a class name alone; no server means
+// this machine (".").
 namespace System.Management
 {
     public class ManagementPath
     {
         public ManagementPath(string path)
         {
-            Path = path;
             Server = ".";
             NamespacePath = string.Empty;
             ClassName = string.Empty;
@@ -17,13 +16,7 @@ namespace System.Management
                 Server = end < 0 ? text.Substring(2) : text.Substring(2, end - 2);
                 text = end < 0 ? string.Empty : text.Substring(end + 1);
             }
-            int colon = text.IndexOf(':');
-            if (colon >= 0)
-            {
-                NamespacePath = text.Substring(0, colon);
-                ClassName = text.Substring(colon + 1);
-            }
-            else if (text.IndexOf('\\') >= 0)
+            if (text.IndexOf('\\') >= 0)
             {
                 NamespacePath = text;
             }
@@ -33,17 +26,10 @@ namespace System.Management
             }
         }
 
-        public string Path { get; private set; }
-
         public string Server { get; private set; }
 
         public string NamespacePath { get; private set; }
 
         public string ClassName { get; private set; }
-
-        public override string ToString()
-        {
-            return Path;
-        }
     }
 }

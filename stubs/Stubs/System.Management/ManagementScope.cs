@@ -27,11 +27,9 @@ namespace System.Management
             Options = options ?? new ConnectionOptions();
         }
 
-        public ManagementPath Path { get; set; }
+        public ManagementPath Path { get; }
 
-        public ConnectionOptions Options { get; set; }
-
-        public bool IsConnected { get; private set; }
+        public ConnectionOptions Options { get; }
 
         /// <summary>
         /// Logs on to the namespace: fails as WMI does when the host, the user or the namespace is refused.
@@ -39,7 +37,6 @@ namespace System.Management
         public void Connect()
         {
             Call(new Dictionary<string, object> { { "operation", "CONNECT" } }, null);
-            IsConnected = true;
         }
 
         /// <summary>

@@ -8,6 +8,6 @@ namespace System.Management
             QueryString = query;
         }
 
-        public string QueryString { get; set; }
+        public string QueryString { get; }
     }
 }
