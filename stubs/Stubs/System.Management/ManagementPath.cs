@@ -9,20 +9,15 @@ namespace System.Management
             Server = ".";
             NamespacePath = string.Empty;
             ClassName = string.Empty;
-            string text = path ?? string.Empty;
-            if (text.StartsWith(@"\\"))
+            if (path.StartsWith(@"\\"))
             {
-                int end = text.IndexOf('\\', 2);
-                Server = end < 0 ? text.Substring(2) : text.Substring(2, end - 2);
-                text = end < 0 ? string.Empty : text.Substring(end + 1);
-            }
-            if (text.IndexOf('\\') >= 0)
-            {
-                NamespacePath = text;
+                int end = path.IndexOf('\\', 2);
+                Server = path.Substring(2, end - 2);
+                NamespacePath = path.Substring(end + 1);
             }
             else
             {
-                ClassName = text;
+                ClassName = path;
             }
         }
 
