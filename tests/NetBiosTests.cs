@@ -1,14 +1,17 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using dradaria.agent.framework;
 using dradaria.agent.probe;
 using dradaria.agent.framework.serverproxy;
+using dradaria.agent.module.asset;
 using Xunit;
 
 namespace Tests
@@ -87,6 +90,21 @@ namespace Tests
             Assert.Equal(new[] { os }, Job.Values(asset, "OperatingSystem", "ReportedOS"));
             Assert.Equal(new[] { version }, Job.Values(asset, "OperatingSystem", "Version"));
             Assert.Equal(new[] { servicePack }, Job.Values(asset, "OperatingSystem", "CSDVersion"));
+        }
+
+        [Fact]
+        public void DirectoryAnswersAreKeptFor23HoursFromTheirScan()
+        {
+            FieldInfo lastUpdated = typeof(NAAssetScanner).GetField("lastUpdated", BindingFlags.Static | BindingFlags.NonPublic);
+            MethodInfo getADSIResult = typeof(NAAssetScanner).GetMethod("GetADSIResult", BindingFlags.Static | BindingFlags.NonPublic);
+            Hashtable cache = (Hashtable)getADSIResult.Invoke(null, null);
+            Assert.True(cache.ContainsKey(PC_NAME.ToLower()));
+            cache["gone"] = cache[PC_NAME.ToLower()];
+
+            lastUpdated.SetValue(null, DateTime.Now.AddHours(-22));
+            Assert.True(((Hashtable)getADSIResult.Invoke(null, null)).ContainsKey("gone"));
+            lastUpdated.SetValue(null, ((DateTime)lastUpdated.GetValue(null)).AddHours(-2));
+            Assert.False(((Hashtable)getADSIResult.Invoke(null, null)).ContainsKey("gone"));
         }
 
         [Fact]

@@ -137,6 +137,7 @@ namespace Tests
             List<T_CimData> tables = (List<T_CimData>)typeof(NAAssetScanner).GetField("tCims", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scanner);
             Assert.Superset(new HashSet<string> { "LogicalDevice", "Processor", "CIMService", "OperatingSystem", "Interface", "snmpdiscoveryresult", "NetworkAdapter", "ComputerSystem" },
                 new HashSet<string>(tables.Select(t => t.CimTableName)));
+            Assert.Single(tables, t => t.CimTableName == "Processor");
         }
 
         [Theory]

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.util;
 using dradaria.agent.module.asset;
@@ -69,7 +70,7 @@ namespace Tests
         [InlineData("etc/redhat-release", "Rocky Linux release 10.0 (Red Quartz)", null, "rh  - 64", "80")]
         [InlineData("etc/SuSE-release", "SUSE Linux Enterprise Server 11 (x86_64)\nVERSION = 11\nPATCHLEVEL = 4", null, "SuSE ES  version 11  - 64", "82")]
         [InlineData("etc/debian_version", "bookworm/sid", "echo undefined", "Debian ", "85")]
-        [InlineData("etc/os-release", "NAME=FreeBSD\nVERSION=\"13.2-RELEASE\"\nVERSION_ID=\"13.2\"\nID=freebsd", null, "FreeBSD  version \"13.2-RELEASE\"  - 64", "81")]
+        [InlineData("etc/os-release", "NAME=FreeBSD\nVERSION=\"13.2-RELEASE\"\nVERSION_ID=\"13.2\"\nID=freebsd", null, "FreeBSD  version \"13.2-RELEASE\"  - 64", "9999")]
         [InlineData("etc/os-release", "NAME=FreeBSD\nID=freebsd", null, null, null)]
         public void LinuxKindVersionAndBitsComeFromTheHostsOutput(string file, string text, string getconf, string reportedOs, string osType)
         {
@@ -80,6 +81,8 @@ namespace Tests
 
             Assert.Equal(reportedOs, info?.ReportedOs);
             Assert.Equal(osType, info?.OsType);
+            List<T_CimData> tables = (List<T_CimData>)typeof(NAAssetScanner).GetField("tCims", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(scanner);
+            Assert.Equal(info != null, tables.Any(t => t.CimTableName == "Login_Info"));
         }
 
         [Theory]
@@ -96,6 +99,26 @@ namespace Tests
             Assert.Equal(osName, info.GetType().GetField("osName").GetValue(info));
             Assert.Equal(version, info.GetType().GetField("version").GetValue(info));
             Assert.Equal(otherDesc, info.GetType().GetField("otherDesc").GetValue(info));
+        }
+
+        /// <summary>
+        /// PlinkSSH runs plink.exe from the cache folder: here a script that prompts, reads the commands up to "exit",
+        /// then writes its output and ends.
+        /// </summary>
+        [Fact]
+        public void PlinkGivesAllTheOutputOfTheSession()
+        {
+            string plink = Path.Combine(Utility.GetCacheFolder(), "plink.exe");
+            Directory.CreateDirectory(Utility.GetCacheFolder());
+            File.WriteAllText(plink, "#!/bin/sh\necho ready\nwhile read l; do [ \"$l\" = exit ] && break; done\nseq 1 50000\n");
+            Process.Start("chmod", "+x " + plink).WaitForExit();
+            AgentLog log = new AgentLog(log4net.LogManager.GetLogger(typeof(SshTests)));
+
+            var output = (List<string>)typeof(PlinkSSH).GetMethod("RequestInfo", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(new PlinkSSH(log), new object[] { Host, User, Password, new[] { "uname" }, log });
+
+            Assert.Equal(50001, output.Count);
+            File.Delete(plink);
         }
 
         /// <summary>

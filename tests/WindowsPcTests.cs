@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
+using dradaria.agent.framework.util;
 using dradaria.agent.framework.wmi.common;
 using dradaria.agent.module.asset;
 using dradaria.agent.probe;
@@ -82,9 +83,22 @@ namespace Tests
         [InlineData(@"C:\Windows\system32\svchost.exe -k netsvcs -p", "\"svchost.exe\"")]
         [InlineData(@"""C:\Program Files\Microsoft SQL Server\MSSQL\Binn\sqlservr.exe"" -sSQLEXPRESS", "\"sqlservr.exe\"")]
         [InlineData("", "")]
+        [InlineData("svchost.exe -k netsvcs", "\"svchost.exe\"")]
         public void GetExeNameTakesTheFileOfAServicePath(string path, string expected)
         {
             Assert.Equal(expected, NAAssetScanner.GetExeName(path, Log));
+        }
+
+        [Fact]
+        public void TeamViewerIdIsReadInItsClientIdForm()
+        {
+            string log = Path.GetTempFileName();
+            File.WriteAllText(log, "2024/03/15 10:15:02.123  1234  5678 S0   ClientID = 123456789\n");
+            string id = null;
+
+            Assert.True(TeamViewerHelper.GetTeamviewerVersionID(log, ref id));
+            Assert.Equal("123456789", id);
+            File.Delete(log);
         }
 
         [Theory]

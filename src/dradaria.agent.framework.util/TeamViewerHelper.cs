@@ -6,7 +6,7 @@ namespace dradaria.agent.framework.util
     public static class TeamViewerHelper
     {
         // The TeamViewer ID as its log writes it ("ID: 123 456 789", "ClientID = 123456789").
-        private static readonly Regex ID = new Regex(@"\bID\s*[:=]\s*(\d[\d ]{4,}\d)", RegexOptions.IgnoreCase);
+        private static readonly Regex ID = new Regex(@"\b(?:Client)?ID\s*[:=]\s*(\d[\d ]{4,}\d)", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// The last TeamViewer ID a TeamViewer log file names; false when the file is missing or names none.

@@ -12,7 +12,7 @@ namespace dradaria.agent.module.asset
     {
         #region Data Member
         AgentLog logger;
-        private object objLock;
+        private object objLock = new object();
         private bool keepReading;
         public PlinkSSH(AgentLog logger){
             this.logger = logger;
@@ -42,8 +42,8 @@ namespace dradaria.agent.module.asset
             }
             this.objLock = new object();
             this.keepReading = true;
-            AsyncReadFeedback(process.StandardOutput);
-            AsyncReadFeedback(process.StandardError);
+            Thread outputReader = AsyncReadFeedback(process.StandardOutput);
+            Thread errorReader = AsyncReadFeedback(process.StandardError);
 
             StreamWriter streamWriter = process.StandardInput;
             DateTime fiveMinutesFromNowUtc = DateTime.UtcNow;
@@ -66,6 +66,8 @@ namespace dradaria.agent.module.asset
             }
             streamWriter.WriteLine("exit");
             process.WaitForExit();
+            outputReader.Join();
+            errorReader.Join();
             return output;
         }
 
@@ -79,16 +81,22 @@ namespace dradaria.agent.module.asset
 
         public bool IsNotEmpty()
         {
-            return output.Count > 0;
+            lock (objLock)
+            {
+                return output.Count > 0;
+            }
         }
 
         public bool IsExists(string strMatch)
         {
-            foreach (string str in output)
+            lock (objLock)
             {
-                if (str.Contains(strMatch))
+                foreach (string str in output)
                 {
-                    return true;
+                    if (str.Contains(strMatch))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
@@ -96,20 +104,24 @@ namespace dradaria.agent.module.asset
 
         public string GetMatch(string strMatch)
         {
-            foreach (string str in output)
+            lock (objLock)
             {
-                if (str.Contains(strMatch))
+                foreach (string str in output)
                 {
-                    return str;
+                    if (str.Contains(strMatch))
+                    {
+                        return str;
+                    }
                 }
             }
             return string.Empty;
         }
 
-        private void AsyncReadFeedback(StreamReader strr)
+        private Thread AsyncReadFeedback(StreamReader strr)
         {
             Thread thread = new Thread(ReadOutput);
             thread.Start(strr);
+            return thread;
         }
         private void ReadOutput(object objStreamReader)
         {

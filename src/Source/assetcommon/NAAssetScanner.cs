@@ -385,9 +385,8 @@ namespace dradaria.agent.module.asset
             else
             {
                 int iLastIndex = strFullPath.LastIndexOf('\\');
-                iLastIndex = (-1 == iLastIndex) ? 0 : iLastIndex;
 
-                int iEndIndex = strFullPath.IndexOf(' ', iLastIndex); //Cater case for no .exe in file path eg SunJavaUpdateSched without space due to special case of 8.3 name
+                int iEndIndex = strFullPath.IndexOf(' ', iLastIndex + 1); //Cater case for no .exe in file path eg SunJavaUpdateSched without space due to special case of 8.3 name
                 iEndIndex = (-1 == iEndIndex) ? strFullPath.Length : iEndIndex;
 
                 int iExeNameLength = (iEndIndex - iLastIndex) - 1;

@@ -85,7 +85,7 @@ namespace dradaria.agent.module.asset
                                 CimHelper.AddDataValue(props, "CurrentLanguage", h["CurrentLanguage"]);
                                 CimHelper.AddDataValue(props, "Manufacturer", h["Manufacturer"]);
                                 DateTime rel = ManagementDateTimeConverter.ToDateTime(h["ReleaseDate"]);
-                                DateTime reldate = rel.ToLocalTime();   
+                                DateTime reldate = rel;
                                 string formatDate = Utility.FormatTimeString(reldate);
                                 if (formatDate == null)
                                     logger.TraceFormat("PopulateBIOS: Unrecognized date format found [{0}], ignoring value.", reldate);

@@ -350,7 +350,7 @@ namespace dradaria.agent.module.asset {
                         try
                         {
                             logger.DebugFormat($"Trying to Retrieve Agent Appliance ID from ApplainceConfig agent folder");
-                            if (!parseLocSuccessed)
+                            if (!parseLocSuccessed || wnetconn == null)
                             {
                                 this.ParseFileLocation(out wnetconn);
                             }
@@ -576,7 +576,6 @@ namespace dradaria.agent.module.asset {
                     logger.DebugFormat("{0} Prepare Data: PopulateSNMPApplication isn't supported", (object)this.m_ScanIP);
                     this.PopulateSNMPLD();
                     this.PopulateSNMPMAD();
-                    this.PopulateSNMPProcessor();
                     this.PopulateSNMPProcessor();
                     this.PopulateSNMPService();
                     this.PopulateOperatingSystem();

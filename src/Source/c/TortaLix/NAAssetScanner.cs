@@ -268,6 +268,8 @@ namespace dradaria.agent.module.asset
                         logger.DebugFormat("DetectFreeBsd: host: {0}, username: {1} Disconneting.", m_ipaddr.ToString(), cred.Key);
                         sshclient.Disconnect();
                         logger.DebugFormat("DetectFreeBsd: host: {0}, username: {1}.", m_ipaddr.ToString(), cred.Key);
+                        userName = cred.Key;
+                        password = cred.Value;
                     }
                     else
                     {
@@ -294,7 +296,7 @@ namespace dradaria.agent.module.asset
                 linuxInfo.OsArchitecture = systemType;
 
             if (!string.IsNullOrEmpty(osName))
-                linuxInfo.OsType = "81";
+                linuxInfo.OsType = GetOSType(osName);
 
             if (!string.IsNullOrEmpty(osVersion))
                 linuxInfo.Version = osVersion;
@@ -500,7 +502,7 @@ namespace dradaria.agent.module.asset
 
                             strCurrentDir += @"\Temp";
 
-                            string strLocalLogFile = strCurrentDir + @"\" + filename;
+                            string strLocalLogFile = strCurrentDir + @"\" + m_ScanIP + "_" + filename;
 
                             if (logger.IsDebugEnabled)
                             {

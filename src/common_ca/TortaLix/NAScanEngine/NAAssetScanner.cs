@@ -124,9 +124,9 @@ namespace dradaria.agent.module.asset
 
                         Thread.Sleep(1000);
                     }
-                }
 
-                lastUpdated = DateTime.Now;
+                    lastUpdated = DateTime.Now;
+                }
             }
             finally
             {
