@@ -509,7 +509,7 @@ namespace dradaria.agent.module.asset
                                 logger.DebugFormat("PopulateWMITeamViewer remote file {0}, local file {1}, scanned IP {2}", strRemoteLogFile, strLocalLogFile, m_ScanIP);
                             }
 
-                            System.IO.File.Delete(strLocalLogFile);
+                            FileIOHelper.Delete(strLocalLogFile, logger);
                             bool bAgain = true;
                             int nRetry = 0;
 
