@@ -348,15 +348,15 @@ namespace dradaria.agent.module.asset
                 }
                 try
                 {
-                    string xa_instance = Utility.ExtractParameter(m_prop, Keys.EXEC_DISCO_INSTANCE);
-                    string xa_account = Utility.ExtractParameter(m_prop, Keys.EXEC_DISCO_ACCOUNT);
-                    string xa_password = Utility.ExtractParameter(m_prop, Keys.EXEC_DISCO_PASSWORD);
-                    string xa_database = Utility.ExtractParameter(m_prop, Keys.EXEC_DISCO_DB);
+                    string execInstance = Utility.ExtractParameter(m_prop, Keys.EXEC_DISCO_INSTANCE);
+                    string execAccount = Utility.ExtractParameter(m_prop, Keys.EXEC_DISCO_ACCOUNT);
+                    string execPassword = Utility.ExtractParameter(m_prop, Keys.EXEC_DISCO_PASSWORD);
+                    string execDatabase = Utility.ExtractParameter(m_prop, Keys.EXEC_DISCO_DB);
                     String ip = m_ipaddr.ToString();
 
 
-                    CreateBackupExecUser.Execute(logger, ip, xa_account, xa_password, xa_instance, xa_database);
-                    List<Dictionary<string, string>> lstbackupexec = BackupExecDiscovery.DoBackupExecDiscovery(logger, xa_instance, xa_account, xa_password, xa_database, ip);
+                    CreateBackupExecUser.Execute(logger, ip, execAccount, execPassword, execInstance, execDatabase);
+                    List<Dictionary<string, string>> lstbackupexec = BackupExecDiscovery.DoBackupExecDiscovery(logger, execInstance, execAccount, execPassword, execDatabase, ip);
                     backupResults.Add(NABackupProbe.BACKUP_TYPES.EXEC, lstbackupexec);
                     hasBackupDetails = true;
 
@@ -808,7 +808,7 @@ namespace dradaria.agent.module.asset
                     {
                         ReadXMLTag(filelocationcopyto, "/NcentralAsset", "NcentralAssetTag", out fileValue);
                         logger.DebugFormat("Deleting the File");
-                        FileIOHelper.Delete(filelocationcopyto, (IAgentLog)logger);
+                        FileIOHelper.Delete(filelocationcopyto, logger);
                         isValueFound = true;
                     }
 
@@ -926,13 +926,13 @@ namespace dradaria.agent.module.asset
             {
                 WNetConnection m_wnetConnection = (WNetConnection)obj;
 
-                string hostname = "";
+                string adminSharePath = "";
                 string nablefolder = "Temp";
                 string newFileName = "NcentralAsset.xml";
                 logger.DebugFormat("Trying to access admin$ as last attempt to get NcentralTag");
-                hostname = @"\\" + m_ipaddr.ToString() + @"\ADMIN$\";
+                adminSharePath = @"\\" + m_ipaddr.ToString() + @"\ADMIN$\";
 
-                string fileLocation = hostname + nablefolder + @"\" + newFileName;
+                string fileLocation = adminSharePath + nablefolder + @"\" + newFileName;
                 string tempFolder = Utility.GetTempFolder();
                 string newFileLocation = Path.Combine(tempFolder, m_ipaddr.ToString() + ".xml");
                 logger.DebugFormat("File copied from [{0}] to [{1}] ", fileLocation, newFileLocation);

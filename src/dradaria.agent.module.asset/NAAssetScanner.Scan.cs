@@ -24,10 +24,10 @@ namespace dradaria.agent.module.asset {
 
             RunDiscoveryPrecheck();
             if (logger.IsDebugEnabled) {
-                logger.DebugFormat("{0} Scan started, the thread is {1}", (object)this.m_ScanIP, (object)this.m_workItemInfo.ThreadName);
+                logger.DebugFormat("{0} Scan started, the thread is {1}", this.m_ScanIP, this.m_workItemInfo.ThreadName);
             }
 
-            bool flag = false;
+            bool scanSucceeded = false;
             this.isEsx = false;
             this.isMacOrLinuxDevice = false;
 
@@ -39,20 +39,20 @@ namespace dradaria.agent.module.asset {
 
 
                 this.m_start = DateTime.Now;
-                flag = this.ScanDevice();
+                scanSucceeded = this.ScanDevice();
                 if (logger.IsInfoEnabled)
                 {
-                    logger.InfoFormat("{0} Scan for IP {1}", (object)this.m_ScanIP, flag ? (object)"succeeded" : (object)"failed");
+                    logger.InfoFormat("{0} Scan for IP {1}", this.m_ScanIP, scanSucceeded ? "succeeded" : "failed");
                 }
             
-                if (flag)
+                if (scanSucceeded)
                 {
                     if (logger.IsDebugEnabled)
                     {
-                        logger.DebugFormat("{0} Scan started populating result", (object)this.m_ScanIP);
+                        logger.DebugFormat("{0} Scan started populating result", this.m_ScanIP);
                     }
                     this.tCims = new List<T_CimData>();
-                    string[] strArray = new string[37]
+                    string[] populateMethodNames = new string[]
             {
               "DetectVmWare",
               "PopulateComputerSystem",
@@ -92,30 +92,30 @@ namespace dradaria.agent.module.asset {
               "PopulateSNMPDiscoverySuccess",
                 "PreCheckData"
             };
-                foreach (string name in strArray)
+                foreach (string name in populateMethodNames)
                 {
-                    MethodInfo method = typeof(NAAssetScanner).GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, (Binder)null, Type.EmptyTypes, (ParameterModifier[])null);
-                    if (method != (MethodInfo)null)
+                    MethodInfo method = typeof(NAAssetScanner).GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                    if (method != null)
                     {
                         this.m_workItemInfo.ExecutionTimestamp = DateTime.Now;
-                        method.Invoke((object)this, (object[])null);
+                        method.Invoke(this, null);
                     }
-                    if (method == (MethodInfo)null && logger.IsDebugEnabled)
+                    if (method == null && logger.IsDebugEnabled)
                     {
-                        logger.DebugFormat("Can't find reflected method '{0}' by name to execute", (object)name);
+                        logger.DebugFormat("Can't find reflected method '{0}' by name to execute", name);
                     }
                 }
                 if (logger.IsDebugEnabled)
                 {
-                    logger.DebugFormat("{0} Scan finished populating result", (object)this.m_ScanIP);
+                    logger.DebugFormat("{0} Scan finished populating result", this.m_ScanIP);
                 }
             }
             if (logger.IsInfoEnabled)
             {
-                logger.InfoFormat("WMI query returned as {0}", (object)this.wmiScanStatus);
+                logger.InfoFormat("WMI query returned as {0}", this.wmiScanStatus);
             }
 
-            if (flag && NAScanEngineStatus.Succeeded == this.wmiScanStatus)
+            if (scanSucceeded && NAScanEngineStatus.Succeeded == this.wmiScanStatus)
                     {
                     WNetConnection wnetconn = null;
                     try
@@ -124,30 +124,30 @@ namespace dradaria.agent.module.asset {
 
                         if (CheckNcentralTagWMI(out tagValueWMI))
                         {
-                            logger.DebugFormat("Ncentral Asset WMI value [{0}] ", (object)tagValueWMI);
+                            logger.DebugFormat("Ncentral Asset WMI value [{0}] ", tagValueWMI);
                         }
                         if (CheckNcentralTagReg(out tagValueReg))
                         {
-                            logger.DebugFormat("Ncentral Asset Registry value [{0}] ", (object)tagValueReg);
+                            logger.DebugFormat("Ncentral Asset Registry value [{0}] ", tagValueReg);
                         }
 
                         if (!string.IsNullOrEmpty(tagValueWMI) && (tagValueWMI.Trim().Length == 52))
                         {
                             logger.InfoFormat($"Passing WMI value as extra details");
                             this.tKeyValuePairs = new List<T_KeyValuePair>();
-                            T_KeyValuePair keaPair = new T_KeyValuePair();
-                            keaPair.Key = "NcentralTag";
-                            keaPair.Value = tagValueWMI.Trim();
-                            this.tKeyValuePairs.Add(keaPair);                    
+                            T_KeyValuePair keyValuePair = new T_KeyValuePair();
+                            keyValuePair.Key = "NcentralTag";
+                            keyValuePair.Value = tagValueWMI.Trim();
+                            this.tKeyValuePairs.Add(keyValuePair);                    
                         }
                         else if(!string.IsNullOrEmpty(tagValueReg) && (tagValueReg.Trim().Length == 52))
                         {
                             logger.InfoFormat($"Passing Registry value as extra details");
                             this.tKeyValuePairs = new List<T_KeyValuePair>();
-                            T_KeyValuePair keaPair = new T_KeyValuePair();
-                            keaPair.Key = "NcentralTag";
-                            keaPair.Value = tagValueReg.Trim();
-                            this.tKeyValuePairs.Add(keaPair);                     
+                            T_KeyValuePair keyValuePair = new T_KeyValuePair();
+                            keyValuePair.Key = "NcentralTag";
+                            keyValuePair.Value = tagValueReg.Trim();
+                            this.tKeyValuePairs.Add(keyValuePair);                     
                         }
                         else
                         {
@@ -159,7 +159,7 @@ namespace dradaria.agent.module.asset {
 
                             try
                             {
-                                logger.DebugFormat("Checking branovikFolderPath [[{0}]", (object)branovikFolderPath);
+                                logger.DebugFormat("Checking branovikFolderPath [[{0}]", branovikFolderPath);
 
                                 if (!string.IsNullOrEmpty(branovikFolderPath))
                                 {
@@ -167,8 +167,8 @@ namespace dradaria.agent.module.asset {
                                     {
                                         wnetconn.Connect();
                                     }
-                                    logger.DebugFormat("branovikFolderPath is [{0}] ", (object)branovikFolderPath);
-                                    logger.DebugFormat("Targetpath is [{0}] ", (object)targetPath);
+                                    logger.DebugFormat("branovikFolderPath is [{0}] ", branovikFolderPath);
+                                    logger.DebugFormat("Targetpath is [{0}] ", targetPath);
 
                                     string tempFldr = Utility.GetTempFolder();
                                 Thread thrd = new Thread(new ParameterizedThreadStart(this.CopyNcentralTag));
@@ -188,7 +188,7 @@ namespace dradaria.agent.module.asset {
                                 }
                                 catch (Exception ex)
                                     {
-                                        logger.ErrorFormat("copy Ncentral Tag thread aborted {0}", (object)ex);
+                                        logger.ErrorFormat("copy Ncentral Tag thread aborted {0}", ex);
                                     }
 
 
@@ -211,10 +211,10 @@ namespace dradaria.agent.module.asset {
                                         logger.InfoFormat($"Passing File value as extra details");
 
                                         this.tKeyValuePairs = new List<T_KeyValuePair>();
-                                        T_KeyValuePair keaPair = new T_KeyValuePair();
-                                        keaPair.Key = "NcentralTag";
-                                        keaPair.Value = tagValueFile.Trim();
-                                        this.tKeyValuePairs.Add(keaPair);
+                                        T_KeyValuePair keyValuePair = new T_KeyValuePair();
+                                        keyValuePair.Key = "NcentralTag";
+                                        keyValuePair.Value = tagValueFile.Trim();
+                                        this.tKeyValuePairs.Add(keyValuePair);
                                     }
                                     else
                                     {
@@ -229,7 +229,7 @@ namespace dradaria.agent.module.asset {
 
                             catch(Exception ex)
                             {
-                                logger.ErrorFormat("Exception occurred during Ncentral File Tag Check {0} ", (object)ex);
+                                logger.ErrorFormat("Exception occurred during Ncentral File Tag Check {0} ", ex);
                             }
                         }
 
@@ -240,11 +240,11 @@ namespace dradaria.agent.module.asset {
                             {
                                 logger.DebugFormat($"Property NcentralAssetTaggingEnabled Found parsing... ");
                                 m_isProbeTaggingEnabled = bool.Parse((string)m_prop["NcentralAssetTaggingEnabled"]);
-                                logger.DebugFormat("m_isProbeTaggingEnabled is [{0}]", (object)m_isProbeTaggingEnabled);
+                                logger.DebugFormat("m_isProbeTaggingEnabled is [{0}]", m_isProbeTaggingEnabled);
                             }
                             catch(Exception ex)
                             {
-                                logger.ErrorFormat("Error parsing NcentralAssetTaggingEnabled {0}", (object)ex);
+                                logger.ErrorFormat("Error parsing NcentralAssetTaggingEnabled {0}", ex);
                                 m_isProbeTaggingEnabled = false;
                             }
                         }
@@ -263,9 +263,9 @@ namespace dradaria.agent.module.asset {
                             string UUID = "";
                             CheckTagRequired(tagValueWMI, out taggingRequiredWMI, tagValueReg, out taggingRequiredRegistry, tagValueFile, out UUID);
 
-                            logger.DebugFormat("UUID is [{0}]", (object)UUID);
-                            logger.DebugFormat("New WMI tagging is required is      [{0}]", (object)taggingRequiredWMI);
-                            logger.DebugFormat("New Registry tagging is required is [{0}]", (object)taggingRequiredRegistry);
+                            logger.DebugFormat("UUID is [{0}]", UUID);
+                            logger.DebugFormat("New WMI tagging is required is      [{0}]", taggingRequiredWMI);
+                            logger.DebugFormat("New Registry tagging is required is [{0}]", taggingRequiredRegistry);
 
                             Dictionary<string, string> inputData = new Dictionary<string, string>();
                             Dictionary<string, string> tagresult = new Dictionary<string, string>();
@@ -300,15 +300,15 @@ namespace dradaria.agent.module.asset {
                             {
                                 if (!string.IsNullOrEmpty(tagWMI))
                                 {
-                                    logger.DebugFormat("tagWMI was successful [{0}]", (object)tagWMI);
+                                    logger.DebugFormat("tagWMI was successful [{0}]", tagWMI);
                                     if (this.tKeyValuePairs == null)
                                     {
                                         logger.InfoFormat("Passing WMI value as extra details after tagging by Probe");
                                         this.tKeyValuePairs = new List<T_KeyValuePair>();
-                                        T_KeyValuePair keaPair = new T_KeyValuePair();
-                                        keaPair.Key = "NcentralTag";
-                                        keaPair.Value = tagWMI;
-                                        this.tKeyValuePairs.Add(keaPair);
+                                        T_KeyValuePair keyValuePair = new T_KeyValuePair();
+                                        keyValuePair.Key = "NcentralTag";
+                                        keyValuePair.Value = tagWMI;
+                                        this.tKeyValuePairs.Add(keyValuePair);
                                     }
                                 }
                                 else
@@ -321,15 +321,15 @@ namespace dradaria.agent.module.asset {
                             {
                                 if (!string.IsNullOrEmpty(tagRegistry))
                                 {
-                                    logger.DebugFormat("tagRegistry was successful [{0}]", (object)tagRegistry);
+                                    logger.DebugFormat("tagRegistry was successful [{0}]", tagRegistry);
                                     if (this.tKeyValuePairs == null)
                                     {
                                         logger.InfoFormat("Passing Registry value as extra details after tagging by Probe");
                                         this.tKeyValuePairs = new List<T_KeyValuePair>();
-                                        T_KeyValuePair keaPair = new T_KeyValuePair();
-                                        keaPair.Key = "NcentralTag";
-                                        keaPair.Value = tagRegistry;
-                                        this.tKeyValuePairs.Add(keaPair);
+                                        T_KeyValuePair keyValuePair = new T_KeyValuePair();
+                                        keyValuePair.Key = "NcentralTag";
+                                        keyValuePair.Value = tagRegistry;
+                                        this.tKeyValuePairs.Add(keyValuePair);
                                     }
                                 }
                                 else
@@ -345,7 +345,7 @@ namespace dradaria.agent.module.asset {
                     }
                     catch(Exception ex)
                     {
-                        logger.ErrorFormat("Exception occurred during probe tagging{0} ", (object)ex);
+                        logger.ErrorFormat("Exception occurred during probe tagging{0} ", ex);
                     }
                         try
                         {
@@ -379,7 +379,7 @@ namespace dradaria.agent.module.asset {
                                 }
                                 catch (Exception ex)
                                 {
-                                    logger.DebugFormat("thread aborted {0}", (object)ex);
+                                    logger.DebugFormat("thread aborted {0}", ex);
                                 }
                                 if (wnetconn != null)
                                 {
@@ -397,7 +397,7 @@ namespace dradaria.agent.module.asset {
                                     FileIOHelper.Delete(ApplianceConfigPath, logger);
                                 }
 
-                                logger.DebugFormat("Appliance ID is [{0}]", (object)ApplianceID);
+                                logger.DebugFormat("Appliance ID is [{0}]", ApplianceID);
                                 if (!string.IsNullOrEmpty(ApplianceID))
                                 {
 
@@ -406,40 +406,40 @@ namespace dradaria.agent.module.asset {
                                     {
                                         this.tKeyValuePairs = new List<T_KeyValuePair>();
                                     }
-                                    T_KeyValuePair keaPair = new T_KeyValuePair();
-                                    keaPair.Key = "Appliance ID";
-                                    keaPair.Value = ApplianceID;
-                                    this.tKeyValuePairs.Add(keaPair);
+                                    T_KeyValuePair keyValuePair = new T_KeyValuePair();
+                                    keyValuePair.Key = "Appliance ID";
+                                    keyValuePair.Value = ApplianceID;
+                                    this.tKeyValuePairs.Add(keyValuePair);
                                 }
                                 else
                                 {
-                                    logger.WarnFormat("ApplainceID returned null or empty from [{0}]", (object)m_ipaddr.ToString());
+                                    logger.WarnFormat("ApplainceID returned null or empty from [{0}]", m_ipaddr.ToString());
                                 }
                             }
                             else
                             {
-                                logger.WarnFormat("Agent folder not Found [{0}]", (object)this.agentFolder);
+                                logger.WarnFormat("Agent folder not Found [{0}]", this.agentFolder);
                             }
                         }
                         catch (Exception ex)
                         {
-                            logger.DebugFormat("Exception occurred during Appliance ID check {0} ", (object)ex);
+                            logger.DebugFormat("Exception occurred during Appliance ID check {0} ", ex);
                         }
                     }
                     catch (Exception ex)
                     {
-                        logger.DebugFormat("Exception occurred during tag, check tag or check appliance config {0} ", (object)ex);
+                        logger.DebugFormat("Exception occurred during tag, check tag or check appliance config {0} ", ex);
                     }
 
                 }
 
-            if (flag && !isMacOrLinuxDevice && NAScanEngineStatus.Succeeded != this.wmiScanStatus)
+            if (scanSucceeded && !isMacOrLinuxDevice && NAScanEngineStatus.Succeeded != this.wmiScanStatus)
                     {
                         logger.DebugFormat($"Trying to access admin$ as last attempt to get NcentralTag");
                         string adminPath = "";
                         string tagadmin = "";
                         adminPath = @"\\" + m_ipaddr.ToString() + @"\ADMIN$\";
-                        logger.DebugFormat("TargetPath is using agent [{0}] ", (object)adminPath);
+                        logger.DebugFormat("TargetPath is using agent [{0}] ", adminPath);
                         WNetConnection notWMIRemoteConnection = new WNetConnection(m_wmiUserName, m_wmiPassword, this.targetPath);
                         try
                         {
@@ -468,7 +468,7 @@ namespace dradaria.agent.module.asset {
                             string tempFldr = Utility.GetTempFolder();
                             string newTagFilePath = Path.Combine(tempFldr, m_ipaddr.ToString() + ".xml");
 
-                            logger.DebugFormat("File copied from [{0}] to [{1}] ", (object)orginalFileTagPath, (object)newTagFilePath);
+                            logger.DebugFormat("File copied from [{0}] to [{1}] ", orginalFileTagPath, newTagFilePath);
                             if (File.Exists(newTagFilePath))
                             {
                                 this.ReadXMLTag(newTagFilePath, "/NcentralAsset", "NcentralAssetTag", out tagadmin);
@@ -476,28 +476,28 @@ namespace dradaria.agent.module.asset {
                                 FileIOHelper.Delete(newTagFilePath, logger);
                             }
 
-                            logger.DebugFormat("Ncetral asset Tag under Admin Share value is [{0}] ", (object)tagadmin);
-                            logger.DebugFormat("Asset Tag from windows Temp is [{0}] ", (object)tagadmin);
+                            logger.DebugFormat("Ncetral asset Tag under Admin Share value is [{0}] ", tagadmin);
+                            logger.DebugFormat("Asset Tag from windows Temp is [{0}] ", tagadmin);
 
                             if (!string.IsNullOrEmpty(tagadmin) && (tagadmin.Trim().Length == 52))
                             {
                                 if (this.tKeyValuePairs == null)
                                 {
                                     this.tKeyValuePairs = new List<T_KeyValuePair>();
-                                    T_KeyValuePair keaPair = new T_KeyValuePair();
-                                    keaPair.Key = "NcentralTag";
-                                    keaPair.Value = tagadmin.Trim();
-                                    this.tKeyValuePairs.Add(keaPair);
+                                    T_KeyValuePair keyValuePair = new T_KeyValuePair();
+                                    keyValuePair.Key = "NcentralTag";
+                                    keyValuePair.Value = tagadmin.Trim();
+                                    this.tKeyValuePairs.Add(keyValuePair);
                                 }
                                 else
                                 {
-                                    T_KeyValuePair keaPair = new T_KeyValuePair();
-                                    keaPair.Key = "NcentralTag";
-                                    keaPair.Value = tagadmin.Trim();
-                                    this.tKeyValuePairs.Insert(0, keaPair);
+                                    T_KeyValuePair keyValuePair = new T_KeyValuePair();
+                                    keyValuePair.Key = "NcentralTag";
+                                    keyValuePair.Value = tagadmin.Trim();
+                                    this.tKeyValuePairs.Insert(0, keyValuePair);
                                 }
 
-                                logger.DebugFormat("adding Asset Tag to Key Value pairs count is [{0}] ", (object)this.tKeyValuePairs.Count);
+                                logger.DebugFormat("adding Asset Tag to Key Value pairs count is [{0}] ", this.tKeyValuePairs.Count);
                             }
                         }
 
@@ -508,7 +508,7 @@ namespace dradaria.agent.module.asset {
                                 notWMIRemoteConnection.Dispose();
                                 notWMIRemoteConnection = null;
                             }
-                            logger.DebugFormat("Exception during copy from shared admin  {0} ", (object)ex);
+                            logger.DebugFormat("Exception during copy from shared admin  {0} ", ex);
 
                         }
                 }
@@ -517,7 +517,7 @@ namespace dradaria.agent.module.asset {
             {
                 if (logger.IsErrorEnabled)
                 {
-                    logger.ErrorFormat("{0} Scan: ThreadAbortException {1}", (object)this.m_ScanIP, (object)ex);
+                    logger.ErrorFormat("{0} Scan: ThreadAbortException {1}", this.m_ScanIP, ex);
                 }
                 Thread.ResetAbort();
                 this.tCims = new List<T_CimData>();
@@ -527,13 +527,13 @@ namespace dradaria.agent.module.asset {
             {
                 if (logger.IsErrorEnabled)
                 {
-                    logger.ErrorFormat("{0} Scan: Exception ({1})", (object)this.m_ScanIP, (object)ex.ToString());
+                    logger.ErrorFormat("{0} Scan: Exception ({1})", this.m_ScanIP, ex.ToString());
                 }
-                flag = false;
+                scanSucceeded = false;
             }
             if (this.scanCompleteHandler != null)
             {
-                NAAssetScannerCompleteEventArgs e = new NAAssetScannerCompleteEventArgs(this.m_ipaddr, flag ? "ok" : "nok");
+                NAAssetScannerCompleteEventArgs e = new NAAssetScannerCompleteEventArgs(this.m_ipaddr, scanSucceeded ? "ok" : "nok");
                 this.scanCompleteHandler.Invoke(this, e);
             }
             if (this.m_Timer != null)
@@ -546,34 +546,34 @@ namespace dradaria.agent.module.asset {
                 {
                     if (logger.IsErrorEnabled)
                     {
-                        logger.ErrorFormat("{0} Scan: Exception Caught calling dispose on m_Timer: ({1})", (object)this.m_ScanIP, (object)ex.Message);
+                        logger.ErrorFormat("{0} Scan: Exception Caught calling dispose on m_Timer: ({1})", this.m_ScanIP, ex.Message);
                     }
                 }
             }
-            return (object)true;
+            return true;
         }
 
         public bool ScanSNMP()
         {
-            bool flag = false;
+            bool scanSucceeded = false;
             try
             {
                 this.m_start = DateTime.Now;
                 this.TrySNMP();
                 if (logger.IsInfoEnabled)
                 {
-                    logger.InfoFormat("SNMP scan for IP: {0} Status:  {1}", (object)this.m_ScanIP, (object)this.snmpStatus.ToString());
+                    logger.InfoFormat("SNMP scan for IP: {0} Status:  {1}", this.m_ScanIP, this.snmpStatus.ToString());
                 }
 
                 if (NAScanEngineStatus.Succeeded == this.snmpStatus)
                 {
                     if (logger.IsDebugEnabled)
                     {
-                        logger.DebugFormat("{0} Scan started populating result", (object)this.m_ScanIP);
+                        logger.DebugFormat("{0} Scan started populating result", this.m_ScanIP);
                     }
-                    flag = true;
+                    scanSucceeded = true;
                     this.tCims = new List<T_CimData>();
-                    logger.DebugFormat("{0} Prepare Data: PopulateSNMPApplication isn't supported", (object)this.m_ScanIP);
+                    logger.DebugFormat("{0} Prepare Data: PopulateSNMPApplication isn't supported", this.m_ScanIP);
                     this.PopulateSNMPLD();
                     this.PopulateSNMPMAD();
                     this.PopulateSNMPProcessor();
@@ -587,22 +587,22 @@ namespace dradaria.agent.module.asset {
                     this.PopulatePhyEntity();
                     this.PopulateSNMPDiscoverySuccess();
 
-                    List<Dictionary<string, string>> AdapterInfoTalbe = new List<Dictionary<string, string>>();
-                    List<Dictionary<string, string>> IPConfigurationTalbe = new List<Dictionary<string, string>>();
+                    List<Dictionary<string, string>> alNACs = new List<Dictionary<string, string>>();
+                    List<Dictionary<string, string>> alNetAdapters = new List<Dictionary<string, string>>();
 
-                    if (this.PopulateSNMPNetwork(ref AdapterInfoTalbe, ref IPConfigurationTalbe))
+                    if (this.PopulateSNMPNetwork(ref alNACs, ref alNetAdapters))
                     {
-                        this.CompletePopulateNetwork(AdapterInfoTalbe, IPConfigurationTalbe);
+                        this.CompletePopulateNetwork(alNACs, alNetAdapters);
                     }
 
-                    Dictionary<string, string> area = new Dictionary<string, string>();
+                    Dictionary<string, string> computerData = new Dictionary<string, string>();
                     
-                    this.PopulateSNMPComputer(ref area);
-                    CimHelper.AddCimDataTable(this.tCims, "ComputerSystem", ComputerSystemKeys.FIELDS, ComputerSystemKeys.KEYS, area);
+                    this.PopulateSNMPComputer(ref computerData);
+                    CimHelper.AddCimDataTable(this.tCims, "ComputerSystem", ComputerSystemKeys.FIELDS, ComputerSystemKeys.KEYS, computerData);
 
                     if (logger.IsDebugEnabled)
                     {
-                        logger.DebugFormat("{0} Scan finished populating result", (object)this.m_ScanIP);
+                        logger.DebugFormat("{0} Scan finished populating result", this.m_ScanIP);
                     }
                 }
             }
@@ -610,7 +610,7 @@ namespace dradaria.agent.module.asset {
             {
                 if (logger.IsErrorEnabled)
                 {
-                    logger.ErrorFormat("{0} Scan: ThreadAbortException {1}", (object)this.m_ScanIP, (object)ex);
+                    logger.ErrorFormat("{0} Scan: ThreadAbortException {1}", this.m_ScanIP, ex);
                 }
                 Thread.ResetAbort();
                 this.tCims = new List<T_CimData>();
@@ -620,22 +620,22 @@ namespace dradaria.agent.module.asset {
             {
                 if (logger.IsErrorEnabled)
                 {
-                    logger.ErrorFormat("{0} Scan: Exception ({1})", (object)this.m_ScanIP, (object)ex.ToString());
+                    logger.ErrorFormat("{0} Scan: Exception ({1})", this.m_ScanIP, ex.ToString());
                 }
-                flag = false;
+                scanSucceeded = false;
             }
 
-            return flag;
+            return scanSucceeded;
         }
 
         private void DetectVmWare()
         {
-            bool flag = false;
+            bool disableSnmpForVMware = false;
             try
             {
                 if (dradaria.agent.framework.DiscoveryConfig.Instance.DisableSNMPForVMware)
                 {
-                    flag = true;
+                    disableSnmpForVMware = true;
                 }
             }
             catch (Exception ex)
@@ -643,40 +643,39 @@ namespace dradaria.agent.module.asset {
 
                 if (logger.IsDebugEnabled)
                 {
-                    logger.DebugFormat("Config for DiscoveryConfig.Instance.DisableSNMPForVMware was not available. Agent was not upgrated.", (object)ex.Message);
+                    logger.DebugFormat("Config for DiscoveryConfig.Instance.DisableSNMPForVMware was not available. Agent was not upgrated.", ex.Message);
                 }
             }
 
             try
             {
-                if (flag)
+                if (disableSnmpForVMware)
                 {
-                    VMwareCredentals vMwareCredentals = this.IsVMwareEnabled();
-                    if ((object)vMwareCredentals != null)
+                    VMwareCredentals creds = this.IsVMwareEnabled();
+                    if (creds != null)
                     {
-                        NAVMwareProbe navMwareProbe = new NAVMwareProbe(this.m_ipaddr.ToString(), (IConnectionInfoProvider)vMwareCredentals);
-                        bool flag2 = navMwareProbe.IsVmware();
-                        if (flag2 && !navMwareProbe.IsVCenter)
+                        NAVMwareProbe vmWareProbe = new NAVMwareProbe(this.m_ipaddr.ToString(), creds);
+                        if (vmWareProbe.IsVmware() && !vmWareProbe.IsVCenter)
                         {
                             this.isEsx = true;
                             this.m_isSnmpEnabled = false;
                             if (logger.IsInfoEnabled)
                             {
-                                logger.InfoFormat(" ** NOTE ** Setting SNMP to false for IP: {0} because this device is ESX box.", (object)this.m_ScanIP);
+                                logger.InfoFormat(" ** NOTE ** Setting SNMP to false for IP: {0} because this device is ESX box.", this.m_ScanIP);
                             }
                         }
                     }
                 }
                 else if (logger.IsInfoEnabled)
                 {
-                    logger.InfoFormat(" ** NOTE ** SNMP for VMware is enabled as per discovery config.", new object[0]);
+                    logger.InfoFormat(" ** NOTE ** SNMP for VMware is enabled as per discovery config.");
                 }
             }
             catch (Exception ex)
             {
                 if (logger.IsErrorEnabled)
                 {
-                    logger.ErrorFormat(" *** ERROR Failed to check if box is ESX for IP: {0} Error: {1} ", (object)this.m_ScanIP, (object)ex.Message);
+                    logger.ErrorFormat(" *** ERROR Failed to check if box is ESX for IP: {0} Error: {1} ", this.m_ScanIP, ex.Message);
                 }
             }
         }
