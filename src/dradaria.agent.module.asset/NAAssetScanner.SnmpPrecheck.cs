@@ -7,7 +7,6 @@ using SolarWinds.Net.SNMP;
 using Org.Snmp.Snmp_pp;
 using SnmpError = Org.Snmp.Snmp_pp.SnmpError;
 using SnmpException = Org.Snmp.Snmp_pp.SnmpException;
-using SNMPv3Client = SolarWinds.Net.SNMP.SNMPManager;
 using UdpAddress = Org.Snmp.Snmp_pp.UdpAddress;
 
 namespace dradaria.agent.module.asset
@@ -26,7 +25,7 @@ namespace dradaria.agent.module.asset
             SnmpProperties trySnmpProperties, out SnmpProperties successfulSnmp) {
             var ret = false;
             successfulSnmp = null;
-            var strSysDescOid = "1.3.6.1.2.1.1.2.0";
+            var strSysObjectIdOid = "1.3.6.1.2.1.1.2.0";
             if (tryVersion == 3) {
 
                 var requestGetTest = new SNMPRequest();
@@ -34,7 +33,7 @@ namespace dradaria.agent.module.asset
                 requestGetTest.IPAddress = m_ipaddr.ToString();
 
                 requestGetTest.Timeout = TimeSpan.FromMilliseconds(trySnmpProperties.v3.snmpV3Timeout);
-                requestGetTest.Retries = (int)trySnmpProperties.v3.snmpV3Retry;
+                requestGetTest.Retries = trySnmpProperties.v3.snmpV3Retry;
                 requestGetTest.SNMPVersion = 3;
 
                 if (!string.IsNullOrEmpty(trySnmpProperties.v3.snmpV3UserName))
@@ -47,7 +46,7 @@ namespace dradaria.agent.module.asset
                     requestGetTest.SessionHandle.ContextName = trySnmpProperties.v3.snmpContextName;
                 }
 
-                requestGetTest.TargetPort = (int)trySnmpProperties.v3.snmpV3Port;
+                requestGetTest.TargetPort = trySnmpProperties.v3.snmpV3Port;
                 
                 requestGetTest.SessionHandle.SecurityFlag = authPrivToUse(trySnmpProperties.v3);
 
@@ -82,7 +81,7 @@ namespace dradaria.agent.module.asset
                     logger.DebugFormat("authPriv SecurityFlag [{0}] ", requestGetTest.SessionHandle.SecurityFlag);
                     requestGetTest.SessionHandle.AuthType = checkAuthType(trySnmpProperties.v3.snmpV3AuthType);
                     requestGetTest.SessionHandle.AuthPassword = trySnmpProperties.v3.snmpV3AuthPassword;
-                    requestGetTest.SessionHandle.PrivacyType = checkEncruptType(trySnmpProperties.v3.snmpV3EncryptionType);
+                    requestGetTest.SessionHandle.PrivacyType = checkEncryptType(trySnmpProperties.v3.snmpV3EncryptionType);
                     requestGetTest.SessionHandle.EncryptionPassword = trySnmpProperties.v3.snmpV3EncryptionPassword;
                 }
                 else {
@@ -125,14 +124,14 @@ namespace dradaria.agent.module.asset
 
 
                 var oidType = SNMPValueType.NULL;
-                using (var snmpGetTest = new SNMPv3Client()) {
-                    requestGetTest.OIDs.Add(strSysDescOid);
+                using (var snmpGetTest = new SNMPManager()) {
+                    requestGetTest.OIDs.Add(strSysObjectIdOid);
                     try {
                         if (snmpGetTest != null) {
                             var responseGetTest = snmpGetTest.Query(requestGetTest);
 
                             if (logger.IsDebugEnabled) {
-                                logger.DebugFormat("strSysDescOid [{0}]  Query(requestGetTest) ", strSysDescOid);
+                                logger.DebugFormat("strSysObjectIdOid [{0}]  Query(requestGetTest) ", strSysObjectIdOid);
                                 logger.DebugFormat("timestamp [{0}] error [{1}] count [{2}] errorNumber [{3}] errorDesc [{4}]", responseGetTest.TimeStamp, responseGetTest.SNMPErrorStatus, responseGetTest.OIDs.Count, responseGetTest.ErrorNumber, responseGetTest.ErrorDescription);
                             }
                             if (responseGetTest.OIDs.Count > 0) {
@@ -201,7 +200,7 @@ namespace dradaria.agent.module.asset
                         snmpVersion = SnmpVersion.Ver2;
                     }
                     if (logger.IsDebugEnabled) {
-                        logger.DebugFormat("Preparing to check strSysDescOid: [{0}] ", strSysDescOid);
+                        logger.DebugFormat("Preparing to check strSysObjectIdOid: [{0}] ", strSysObjectIdOid);
                         logger.DebugFormat("trySnmpProperties.SNMPCommunity: [{0}]", "*");
                         logger.DebugFormat("trySnmpProperties.SNMPRetry: [{0}]", trySnmpProperties.SNMPRetry);
                         logger.DebugFormat("trySnmpProperties.SNMPTimeout: [{0}]", trySnmpProperties.SNMPTimeout);
@@ -211,11 +210,10 @@ namespace dradaria.agent.module.asset
                     var target = new CTarget(address, snmpVersion, trySnmpProperties.SNMPCommunity,
                         trySnmpProperties.SNMPCommunity, trySnmpProperties.SNMPRetry, trySnmpProperties.SNMPTimeout);
 
-                    var sysDescOid = new Oid(strSysDescOid);
-                    var vbSysDesc = new Vb(sysDescOid);
+                    var sysObjectIdOid = new Oid(strSysObjectIdOid);
 
 
-                    var pdu = new Pdu(PduType.Get, sysDescOid);
+                    var pdu = new Pdu(PduType.Get, sysObjectIdOid);
 
                     var result = snmp.Invoke(pdu, target);
                     var responseVar = result.Vbs[0];

@@ -193,7 +193,7 @@ namespace dradaria.agent.module.asset
                             logger.DebugFormat("ADSI pre-scan retrieved {0} devices information", results.Count);
 
                         // such enough information retrieved.
-                        int cachedRats = 0;
+                        int cachedCount = 0;
                         foreach (SearchResult item in results)
                         {
                             string strName = "";
@@ -230,12 +230,12 @@ namespace dradaria.agent.module.asset
                             if (!m_ADSIResults.ContainsKey(strName.ToLower()))
                             {
                                 m_ADSIResults.Add(strName.ToLower(), adsiResult);
-                                cachedRats++;
+                                cachedCount++;
                             }
 
                             if (logger.IsDebugEnabled)
                                 logger.DebugFormat("ADSI pre-scan {0}th device GetComputerAttributes: Name({1}), OS({2})",
-                                    cachedRats, strName, adsiResult[ADSI_ATTRIBUTES.OS]);
+                                    cachedCount, strName, adsiResult[ADSI_ATTRIBUTES.OS]);
                         }
 
                         if (logger.IsDebugEnabled)
@@ -627,27 +627,27 @@ namespace dradaria.agent.module.asset
             return SolarWinds.Net.SNMP.SNMPAuth.None;
         }
 
-        public SolarWinds.Net.SNMP.SNMPPriv checkEncruptType(string encrruptType)
+        public SolarWinds.Net.SNMP.SNMPPriv checkEncryptType(string encryptionType)
         {
-            if (encrruptType != null)
+            if (encryptionType != null)
             {
-                if (encrruptType.Equals("none", StringComparison.OrdinalIgnoreCase))
+                if (encryptionType.Equals("none", StringComparison.OrdinalIgnoreCase))
                 {
                     return SolarWinds.Net.SNMP.SNMPPriv.None;
                 }
-                else if (encrruptType.Equals("DES 56", StringComparison.OrdinalIgnoreCase))
+                else if (encryptionType.Equals("DES 56", StringComparison.OrdinalIgnoreCase))
                 {
                     return SolarWinds.Net.SNMP.SNMPPriv.DES;
                 }
-                else if (encrruptType.Equals("AES 128", StringComparison.OrdinalIgnoreCase))
+                else if (encryptionType.Equals("AES 128", StringComparison.OrdinalIgnoreCase))
                 {
                     return SolarWinds.Net.SNMP.SNMPPriv.AES128;
                 }
-                else if (encrruptType.Equals("AES 192", StringComparison.OrdinalIgnoreCase))
+                else if (encryptionType.Equals("AES 192", StringComparison.OrdinalIgnoreCase))
                 {
                     return SolarWinds.Net.SNMP.SNMPPriv.AES192;
                 }
-                else if (encrruptType.Equals("AES 256", StringComparison.OrdinalIgnoreCase))
+                else if (encryptionType.Equals("AES 256", StringComparison.OrdinalIgnoreCase))
                 {
                     return SolarWinds.Net.SNMP.SNMPPriv.AES256;
                 }
