@@ -34,13 +34,13 @@ namespace dradaria.agent.framework
         /// <summary>
         /// Scans each port of the list; the out list holds the ports that answered.
         /// </summary>
-        public void TCPScan(IPAddress ip, ArrayList ports, out ArrayList failedPorts)
+        public void TCPScan(IPAddress ip, ArrayList ports, out ArrayList openPorts)
         {
-            failedPorts = new ArrayList();
+            openPorts = new ArrayList();
             foreach (int port in ports)
             {
                 if (TCPScan(ip, port))
-                    failedPorts.Add(port);
+                    openPorts.Add(port);
             }
         }
     }
