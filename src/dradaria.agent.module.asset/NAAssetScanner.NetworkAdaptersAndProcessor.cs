@@ -92,19 +92,19 @@ namespace dradaria.agent.module.asset {
                             logger.DebugFormat("{0} PrepareData: WMI_QUERIES.WQL_Win32_NetworkAdapterConfiguration({1})", m_ScanIP, wqlNetAdapterConfigRecords.Count);
                         }
 
-                        foreach (NAProbeResults<string, string> wqlNetAdapterRecord in wqlNetAdapterConfigRecords) {
+                        foreach (NAProbeResults<string, string> wqlNetAdapterConfigRecord in wqlNetAdapterConfigRecords) {
                             try {
-                                if (!string.IsNullOrEmpty(wqlNetAdapterRecord["MACAddress"])
-                                    && !string.IsNullOrEmpty(wqlNetAdapterRecord["Description"])) {
-                                    if (!string.IsNullOrEmpty(wqlNetAdapterRecord["IPAddress"])) {
-                                        string ipaddrs = FilterIPv6(wqlNetAdapterRecord["IPAddress"]);
+                                if (!string.IsNullOrEmpty(wqlNetAdapterConfigRecord["MACAddress"])
+                                    && !string.IsNullOrEmpty(wqlNetAdapterConfigRecord["Description"])) {
+                                    if (!string.IsNullOrEmpty(wqlNetAdapterConfigRecord["IPAddress"])) {
+                                        string ipaddrs = FilterIPv6(wqlNetAdapterConfigRecord["IPAddress"]);
                                         foreach (string ipaddr in ipaddrs.Split(',')) {
                                             var hostDict = new Dictionary<string, string>();
-                                            CimHelper.AddDataValue(hostDict, "Description", wqlNetAdapterRecord["Description"]);
+                                            CimHelper.AddDataValue(hostDict, "Description", wqlNetAdapterConfigRecord["Description"]);
                                             CimHelper.AddDataValue(hostDict, "IPAddresses", ipaddr.Trim());
-                                            CimHelper.AddDataValue(hostDict, "Gateway", wqlNetAdapterRecord["DefaultIPGateway"]);
-                                            CimHelper.AddDataValue(hostDict, "DHCPServer", wqlNetAdapterRecord["DHCPServer"]);
-                                            CimHelper.AddDataValue(hostDict, "DNSServer", wqlNetAdapterRecord["DNSServerSearchOrder"]);
+                                            CimHelper.AddDataValue(hostDict, "Gateway", wqlNetAdapterConfigRecord["DefaultIPGateway"]);
+                                            CimHelper.AddDataValue(hostDict, "DHCPServer", wqlNetAdapterConfigRecord["DHCPServer"]);
+                                            CimHelper.AddDataValue(hostDict, "DNSServer", wqlNetAdapterConfigRecord["DNSServerSearchOrder"]);
                                             CimHelper.AddDataValue(hostDict, "AdapterType", null);
 
                                             string fqdn = ResolveIPs(ipaddr);
@@ -112,17 +112,17 @@ namespace dradaria.agent.module.asset {
                                                 CimHelper.AddDataValue(hostDict, "HostName", fqdn);
                                             }
 
-                                            CimHelper.AddDataValue(hostDict, "MACAddress", wqlNetAdapterRecord["MACAddress"].ToLower());
+                                            CimHelper.AddDataValue(hostDict, "MACAddress", wqlNetAdapterConfigRecord["MACAddress"].ToLower());
 
                                             alNACs.Add(hostDict);
                                         }
                                     } else {
                                         var hostDict = new Dictionary<string, string>();
-                                        CimHelper.AddDataValue(hostDict, "Description", wqlNetAdapterRecord["Description"]);
-                                        CimHelper.AddDataValue(hostDict, "MACAddress", wqlNetAdapterRecord["MACAddress"].ToLower());
-                                        CimHelper.AddDataValue(hostDict, "Gateway", wqlNetAdapterRecord["DefaultIPGateway"]);
-                                        CimHelper.AddDataValue(hostDict, "DHCPServer", wqlNetAdapterRecord["DHCPServer"]);
-                                        CimHelper.AddDataValue(hostDict, "DNSServer", wqlNetAdapterRecord["DNSServerSearchOrder"]);
+                                        CimHelper.AddDataValue(hostDict, "Description", wqlNetAdapterConfigRecord["Description"]);
+                                        CimHelper.AddDataValue(hostDict, "MACAddress", wqlNetAdapterConfigRecord["MACAddress"].ToLower());
+                                        CimHelper.AddDataValue(hostDict, "Gateway", wqlNetAdapterConfigRecord["DefaultIPGateway"]);
+                                        CimHelper.AddDataValue(hostDict, "DHCPServer", wqlNetAdapterConfigRecord["DHCPServer"]);
+                                        CimHelper.AddDataValue(hostDict, "DNSServer", wqlNetAdapterConfigRecord["DNSServerSearchOrder"]);
                                         CimHelper.AddDataValue(hostDict, "AdapterType", null);
 
                                         alNACs.Add(hostDict);
@@ -208,9 +208,9 @@ namespace dradaria.agent.module.asset {
                             CimHelper.AddDataValue(hostdic, "AdapterType", null);
                             // Resolve host name if necessary
                             if (!string.IsNullOrEmpty(record["IPAddr"])) {
-                                bool isResolved = false;
-                                string fqdn = ResolveIP(IPAddress.Parse(record["IPAddr"]), ref isResolved);
-                                if (!isResolved) {
+                                bool isIP = false;
+                                string fqdn = ResolveIP(IPAddress.Parse(record["IPAddr"]), ref isIP);
+                                if (!isIP) {
                                     CimHelper.AddDataValue(hostdic, "HostName", fqdn);
                                 }
                                 CimHelper.AddDataValue(hostdic, "IPAddresses", record["IPAddr"].ToLower().Trim());
@@ -302,27 +302,27 @@ namespace dradaria.agent.module.asset {
                                 }
                             }
 
-                            Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
-                            CimHelper.AddDataValue(dictionary1, "AdapterID", adapterId.ToString());
-                            CimHelper.AddDataValue(dictionary1, "MACAddress", thisIsRealMAC ? realMAC.ToLower() : mac.ToLower());
-                            CimHelper.AddDataValue(dictionary1, "Description", "Unknown");
-                            alNetAdapters.Add(dictionary1);
+                            Dictionary<string, string> netAdapter = new Dictionary<string, string>();
+                            CimHelper.AddDataValue(netAdapter, "AdapterID", adapterId.ToString());
+                            CimHelper.AddDataValue(netAdapter, "MACAddress", thisIsRealMAC ? realMAC.ToLower() : mac.ToLower());
+                            CimHelper.AddDataValue(netAdapter, "Description", "Unknown");
+                            alNetAdapters.Add(netAdapter);
 
-                            Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
-                            CimHelper.AddDataValue(dictionary2, "Description", "Unknown");
-                            bool is_resolved = false;
+                            Dictionary<string, string> adapterConfig = new Dictionary<string, string>();
+                            CimHelper.AddDataValue(adapterConfig, "Description", "Unknown");
+                            bool isIP = false;
 
                             if (thisIsRealMAC) {
-                                CimHelper.AddDataValue(dictionary2, "HostName", ResolveIP(m_ipaddr, ref is_resolved));
+                                CimHelper.AddDataValue(adapterConfig, "HostName", ResolveIP(m_ipaddr, ref isIP));
 
-                                CimHelper.AddDataValue(dictionary2, "IPAddresses", (m_ScanIP == null ? m_ScanIP : m_ScanIP.Trim()));
+                                CimHelper.AddDataValue(adapterConfig, "IPAddresses", (m_ScanIP == null ? m_ScanIP : m_ScanIP.Trim()));
                             }
                             else {
-                                CimHelper.AddDataValue(dictionary2, "IPAddresses", "0.0.0.0");
+                                CimHelper.AddDataValue(adapterConfig, "IPAddresses", "0.0.0.0");
                             }
 
-                            CimHelper.AddDataValue(dictionary2, "MACAddress", thisIsRealMAC ? realMAC.ToLower() : mac.ToLower());
-                            alNACs.Add(dictionary2);
+                            CimHelper.AddDataValue(adapterConfig, "MACAddress", thisIsRealMAC ? realMAC.ToLower() : mac.ToLower());
+                            alNACs.Add(adapterConfig);
 
                             ++adapterId;
                         }
@@ -371,13 +371,13 @@ namespace dradaria.agent.module.asset {
                             CimHelper.AddDataValue(netadapter, "Description", "Unknown");
                             alNetAdapters.Add(netadapter);
 
-                            Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
-                            CimHelper.AddDataValue(dictionary1, "Description", "Unknown");
-                            CimHelper.AddDataValue(dictionary1, "MACAddress", macAddress.ToLower());
+                            Dictionary<string, string> adapterConfig = new Dictionary<string, string>();
+                            CimHelper.AddDataValue(adapterConfig, "Description", "Unknown");
+                            CimHelper.AddDataValue(adapterConfig, "MACAddress", macAddress.ToLower());
                             string fqdn = ResolveIPs(lastIPAddress);
-                            CimHelper.AddDataValue(dictionary1, "HostName", fqdn);
-                            CimHelper.AddDataValue(dictionary1, "IPAddresses", lastIPAddress == null ? lastIPAddress : lastIPAddress.Trim());
-                            alNACs.Add(dictionary1);
+                            CimHelper.AddDataValue(adapterConfig, "HostName", fqdn);
+                            CimHelper.AddDataValue(adapterConfig, "IPAddresses", lastIPAddress == null ? lastIPAddress : lastIPAddress.Trim());
+                            alNACs.Add(adapterConfig);
                             adapterId++;
                         }
 
@@ -397,21 +397,21 @@ namespace dradaria.agent.module.asset {
         }
 
         private void PopulateDefaultNetworkInfo() {
-            Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
-            CimHelper.AddDataValue(dictionary1, "AdapterID", "0");
-            CimHelper.AddDataValue(dictionary1, "MACAddress", "unknown");
-            CimHelper.AddDataValue(dictionary1, "Description", "unknown");
-            CimHelper.AddCimDataTable(tCims, "NetworkAdapter", NetworkAdapterKeys.FIELDS, NetworkAdapterKeys.KEYS, dictionary1);
+            Dictionary<string, string> netAdapter = new Dictionary<string, string>();
+            CimHelper.AddDataValue(netAdapter, "AdapterID", "0");
+            CimHelper.AddDataValue(netAdapter, "MACAddress", "unknown");
+            CimHelper.AddDataValue(netAdapter, "Description", "unknown");
+            CimHelper.AddCimDataTable(tCims, "NetworkAdapter", NetworkAdapterKeys.FIELDS, NetworkAdapterKeys.KEYS, netAdapter);
 
-            Dictionary<string, string> dictionary2 = new Dictionary<string, string>();
-            CimHelper.AddDataValue(dictionary2, "Description", "unknown");
-            CimHelper.AddDataValue(dictionary2, "MACAddress", "unknown");
+            Dictionary<string, string> adapterConfig = new Dictionary<string, string>();
+            CimHelper.AddDataValue(adapterConfig, "Description", "unknown");
+            CimHelper.AddDataValue(adapterConfig, "MACAddress", "unknown");
 
-            bool is_resolved = false;
-            CimHelper.AddDataValue(dictionary2, "HostName", ResolveIP(m_ipaddr, ref is_resolved));
-            CimHelper.AddDataValue(dictionary2, "IPAddresses", (m_ScanIP == null ? m_ScanIP : m_ScanIP.Trim()));
+            bool isIP = false;
+            CimHelper.AddDataValue(adapterConfig, "HostName", ResolveIP(m_ipaddr, ref isIP));
+            CimHelper.AddDataValue(adapterConfig, "IPAddresses", (m_ScanIP == null ? m_ScanIP : m_ScanIP.Trim()));
 
-            CimHelper.AddCimDataTable(tCims, "NetworkAdapterConfiguration", NetworkAdapterConfigurationKeys.FIELDS, NetworkAdapterConfigurationKeys.KEYS, dictionary2);
+            CimHelper.AddCimDataTable(tCims, "NetworkAdapterConfiguration", NetworkAdapterConfigurationKeys.FIELDS, NetworkAdapterConfigurationKeys.KEYS, adapterConfig);
         }
 
         private void PopulateProcessor() {
@@ -442,10 +442,10 @@ namespace dradaria.agent.module.asset {
                             logger.DebugFormat("{0} PrepareData: WMI_QUERIES.WQL_Win32_Processor({1})", m_ScanIP, processors.Count);
                         }
 
-                        List<Dictionary<string, string>> dictionaryarray = new List<Dictionary<string, string>>();
+                        List<Dictionary<string, string>> processorDataList = new List<Dictionary<string, string>>();
                         foreach (NAProbeResults<string, string> record in processors) {
                             try {
-                                Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
+                                Dictionary<string, string> processorData = new Dictionary<string, string>();
 
                                 string strProID = null;
                                 if (!string.IsNullOrEmpty(record["SocketDesignation"])) {
@@ -455,15 +455,15 @@ namespace dradaria.agent.module.asset {
                                     strProID = record["ProcessorId"];
                                 }
 
-                                CimHelper.AddDataValue(dictionary1, "CPUID", record["DeviceID"]);
-                                CimHelper.AddDataValue(dictionary1, "MaxClockSpeed", RoundNumber(record["MaxClockSpeed"], 10));
-                                CimHelper.AddDataValue(dictionary1, "Description", string.IsNullOrEmpty(record["Description"]) ? "Other" : record["Description"]);
-                                CimHelper.AddDataValue(dictionary1, "Name", record["Name"]);
-                                CimHelper.AddDataValue(dictionary1, "ProcessorID", strProID);
-                                CimHelper.AddDataValue(dictionary1, "NumberCpuCores", record["NumberOfCores"]);
-                                CimHelper.AddDataValue(dictionary1, "ProcessorType", record["ProcessorType"]);
+                                CimHelper.AddDataValue(processorData, "CPUID", record["DeviceID"]);
+                                CimHelper.AddDataValue(processorData, "MaxClockSpeed", RoundNumber(record["MaxClockSpeed"], 10));
+                                CimHelper.AddDataValue(processorData, "Description", string.IsNullOrEmpty(record["Description"]) ? "Other" : record["Description"]);
+                                CimHelper.AddDataValue(processorData, "Name", record["Name"]);
+                                CimHelper.AddDataValue(processorData, "ProcessorID", strProID);
+                                CimHelper.AddDataValue(processorData, "NumberCpuCores", record["NumberOfCores"]);
+                                CimHelper.AddDataValue(processorData, "ProcessorType", record["ProcessorType"]);
 
-                                dictionaryarray.Add(dictionary1);
+                                processorDataList.Add(processorData);
                             }
                             catch (Exception e) {
                                 if (logger.IsDebugEnabled) {
@@ -472,8 +472,8 @@ namespace dradaria.agent.module.asset {
                             }
                         }
 
-                        if (dictionaryarray.Count > 0) {
-                            CimHelper.AddCimDataTable(tCims, "Processor", ProcessorKeys.FIELDS, ProcessorKeys.KEYS, dictionaryarray.ToArray(), false);
+                        if (processorDataList.Count > 0) {
+                            CimHelper.AddCimDataTable(tCims, "Processor", ProcessorKeys.FIELDS, ProcessorKeys.KEYS, processorDataList.ToArray(), false);
                             return true;
                         }
                     }
@@ -501,19 +501,19 @@ namespace dradaria.agent.module.asset {
                 if (snmpStatus == NAScanEngineStatus.Succeeded
                     && snmpResults.ContainsKey(NASnmpProbe.SNMPQueries.CPU)) {
 
-                    List<Dictionary<string, string>> dictionaryarray = new List<Dictionary<string, string>>();
+                    List<Dictionary<string, string>> processorDataList = new List<Dictionary<string, string>>();
 
                     int cpuId = 0;
                     foreach (Dictionary<string, string> record in snmpResults[NASnmpProbe.SNMPQueries.CPU]) {
                         try {
-                            Dictionary<string, string> dictionary1 = new Dictionary<string, string>();
-                            CimHelper.AddDataValue(dictionary1, "CPUID", string.Format("CPU{0}", cpuId++));
-                            CimHelper.AddDataValue(dictionary1, "Description", string.IsNullOrEmpty(record["Description"]) ? "Other" : record["Description"]);
-                            CimHelper.AddDataValue(dictionary1, "Name", record["Description"]);
-                            CimHelper.AddDataValue(dictionary1, "ProcessorType", "2");
-                            CimHelper.AddDataValue(dictionary1, "ProcessorID", record["Index"]);
+                            Dictionary<string, string> processorData = new Dictionary<string, string>();
+                            CimHelper.AddDataValue(processorData, "CPUID", string.Format("CPU{0}", cpuId++));
+                            CimHelper.AddDataValue(processorData, "Description", string.IsNullOrEmpty(record["Description"]) ? "Other" : record["Description"]);
+                            CimHelper.AddDataValue(processorData, "Name", record["Description"]);
+                            CimHelper.AddDataValue(processorData, "ProcessorType", "2");
+                            CimHelper.AddDataValue(processorData, "ProcessorID", record["Index"]);
 
-                            dictionaryarray.Add(dictionary1);
+                            processorDataList.Add(processorData);
                         }
                         catch (Exception e) {
                             if (logger.IsDebugEnabled) {
@@ -522,8 +522,8 @@ namespace dradaria.agent.module.asset {
                         }
                     }
 
-                    if (dictionaryarray.Count > 0) {
-                        CimHelper.AddCimDataTable(tCims, "Processor", ProcessorKeys.FIELDS, ProcessorKeys.KEYS, dictionaryarray.ToArray(), false);
+                    if (processorDataList.Count > 0) {
+                        CimHelper.AddCimDataTable(tCims, "Processor", ProcessorKeys.FIELDS, ProcessorKeys.KEYS, processorDataList.ToArray(), false);
                         return true;
                     }
                 }

@@ -189,8 +189,8 @@ namespace dradaria.agent.module.asset
 									try
 									{
 										ArrayList alList = this.wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Params_ProcessorArch];
-										NAProbeResults<string, string> var = (NAProbeResults<string, string>)alList[0];
-										OSArchitecture = var[CimHelper.VARIABLEVALUE].Equals("x86") ? "32-bit" : "64-bit";
+										NAProbeResults<string, string> processorArch = (NAProbeResults<string, string>)alList[0];
+										OSArchitecture = processorArch[CimHelper.VARIABLEVALUE].Equals("x86") ? "32-bit" : "64-bit";
 									}
 									catch
 									{
@@ -293,8 +293,8 @@ namespace dradaria.agent.module.asset
 								try
 								{
 									ArrayList alList = this.wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Params_ProcessorArch];
-									NAProbeResults<string, string> var = (NAProbeResults<string, string>)alList[0];
-									OSArchitecture = var[CimHelper.VARIABLEVALUE].Equals("x86") ? "32-bit" : "64-bit";
+									NAProbeResults<string, string> processorArch = (NAProbeResults<string, string>)alList[0];
+									OSArchitecture = processorArch[CimHelper.VARIABLEVALUE].Equals("x86") ? "32-bit" : "64-bit";
 								}
 								catch
 								{
