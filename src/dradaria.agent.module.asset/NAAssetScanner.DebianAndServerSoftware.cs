@@ -72,9 +72,9 @@ namespace dradaria.agent.module.asset
                                 // Step 2, build a string to show each element of the split.
                                 System.Text.StringBuilder sb1 = new System.Text.StringBuilder();
 
-                                foreach (string Split in strlist)
+                                foreach (string part in strlist)
                                 {
-                                    sb1.Append(Split);
+                                    sb1.Append(part);
                                     sb1.Append(",");
                                 }
                                 logger.DebugFormat("searching in [{0}]", sb1);
@@ -430,7 +430,7 @@ namespace dradaria.agent.module.asset
         bool PopulateWMITeamViewer()
         {
             bool bRet = false;
-            const string strTeamViewerRegexp = "TeamViewer*_Logfile.log";
+            const string strTeamViewerLogFilePattern = "TeamViewer*_Logfile.log";
 
             string version = "";
 
@@ -479,7 +479,7 @@ namespace dradaria.agent.module.asset
                                 }
                             }
 
-                            string filename = strTeamViewerRegexp.Replace("*", version);
+                            string filename = strTeamViewerLogFilePattern.Replace("*", version);
 
                             if (filename.IndexOfAny(Path.GetInvalidFileNameChars()) != -1)
                             {
@@ -494,10 +494,10 @@ namespace dradaria.agent.module.asset
 
                             // Attemp to copy the file logs to the temp directory
                             string strCurrentDir = AppDomain.CurrentDomain.BaseDirectory;
-                            int remove = strCurrentDir.IndexOf(@"\bin", StringComparison.OrdinalIgnoreCase);
-                            if (-1 != remove)
+                            int binIndex = strCurrentDir.IndexOf(@"\bin", StringComparison.OrdinalIgnoreCase);
+                            if (-1 != binIndex)
                             {
-                                strCurrentDir = strCurrentDir.Substring(0, remove);
+                                strCurrentDir = strCurrentDir.Substring(0, binIndex);
                             }
 
                             strCurrentDir += @"\Temp";

@@ -84,19 +84,18 @@ namespace dradaria.agent.module.asset
                                 Dictionary<string, string> props = new Dictionary<string, string>();
                                 CimHelper.AddDataValue(props, "CurrentLanguage", h["CurrentLanguage"]);
                                 CimHelper.AddDataValue(props, "Manufacturer", h["Manufacturer"]);
-                                DateTime rel = ManagementDateTimeConverter.ToDateTime(h["ReleaseDate"]);
-                                DateTime reldate = rel;
+                                DateTime reldate = ManagementDateTimeConverter.ToDateTime(h["ReleaseDate"]);
                                 string formatDate = Utility.FormatTimeString(reldate);
                                 if (formatDate == null)
                                     logger.TraceFormat("PopulateBIOS: Unrecognized date format found [{0}], ignoring value.", reldate);
                                 CimHelper.AddDataValue(props, "ReleaseDate", formatDate);
                                 CimHelper.AddDataValue(props, "SerialNumber", h["SerialNumber"]);
                                 string biosver = h["SMBIOSBIOSVersion"];
-                                CimHelper.AddDataValue(props, "SMBIOSBIOSVersion", biosver as string);
+                                CimHelper.AddDataValue(props, "SMBIOSBIOSVersion", biosver);
                                 string major = h["SMBIOSMajorVersion"];
                                 string minor = h["SMBIOSMinorVersion"];
                                 string smbios = major + '.' + minor;
-                                CimHelper.AddDataValue(props, "SMBIOSVersion", smbios as string);
+                                CimHelper.AddDataValue(props, "SMBIOSVersion", smbios);
                                 list.Add(props);
                             }
                             catch (Exception ex)

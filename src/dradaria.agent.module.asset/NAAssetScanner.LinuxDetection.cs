@@ -43,9 +43,9 @@ namespace dradaria.agent.module.asset {
             return linuxInfo;
           }
           // Now check if the device is Redhat or Centos
-          else if(this.DetectCenotsRedHat(sshCredential, m_ipaddr.ToString(), out linuxInfo) && (linuxInfo != null))
+          else if(this.DetectCentosRedHat(sshCredential, m_ipaddr.ToString(), out linuxInfo) && (linuxInfo != null))
           {
-            logger.DebugFormat("Found Cenots|Redhat Linux device with ip[{0}] using username [{1}]", m_ipaddr.ToString(), sshCredential.Key);
+            logger.DebugFormat("Found Centos|Redhat Linux device with ip[{0}] using username [{1}]", m_ipaddr.ToString(), sshCredential.Key);
             m_prop[Keys.Linux_DEVICE] = true;
             return linuxInfo;
           }
@@ -257,15 +257,15 @@ namespace dradaria.agent.module.asset {
 
 
     /// <summary>
-    /// Detect if target is an Redhat or Cenots
+    /// Detect if target is an Redhat or Centos
     /// </summary>
     /// <param name="cred">Single SSH username and Password</param>
     /// <param name="m_ipaddr">IP address of the target</param>
     /// <param name="linuxInfo">Linux Info of the target</param>
     /// <returns>True if Redhat or Centos was detected</returns>
-    private bool DetectCenotsRedHat(KeyValuePair<string, string> cred, string m_ipaddr, out LinuxInfo linuxInfo)
+    private bool DetectCentosRedHat(KeyValuePair<string, string> cred, string m_ipaddr, out LinuxInfo linuxInfo)
     {
-      bool isCenotsRedHat = false;
+      bool isCentosRedHat = false;
       linuxInfo = null;
 
       string linuxName = "";
@@ -276,14 +276,14 @@ namespace dradaria.agent.module.asset {
       string sshPass = "";
       try
       {
-        logger.DebugFormat("DetectCenotsRedHat: SSH using user:{0} password [{1}]", cred.Key, "**********");
+        logger.DebugFormat("DetectCentosRedHat: SSH using user:{0} password [{1}]", cred.Key, "**********");
         using(var sshc = new SshClient(m_ipaddr, 22, cred.Key, cred.Value))
         {
-          logger.DebugFormat("DetectCenotsRedHat:Connecting to {0}", m_ipaddr.ToString());
+          logger.DebugFormat("DetectCentosRedHat:Connecting to {0}", m_ipaddr.ToString());
           sshc.Connect();
           if(sshc.IsConnected)
           {
-            logger.DebugFormat("DetectCenotsRedHat: host: {0}, username: {1}. Connected!", m_ipaddr.ToString(), cred.Key);
+            logger.DebugFormat("DetectCentosRedHat: host: {0}, username: {1}. Connected!", m_ipaddr.ToString(), cred.Key);
             string cmdRelease = "cat /etc/redhat-release";
             try
             {
@@ -377,7 +377,7 @@ namespace dradaria.agent.module.asset {
                   {
                     logger.DebugFormat("[{0}]: Error Expecting 64 or 32", cmdGetSystemType);
                   }
-                  isCenotsRedHat = true;
+                  isCentosRedHat = true;
                 }
                 else
                 {
@@ -387,7 +387,7 @@ namespace dradaria.agent.module.asset {
               }
               else
               {
-                logger.DebugFormat("DetectCenotsRedHat: host: {0}, username: {1}. Connected but failed to run [{2}] command", m_ipaddr.ToString(), cred.Key, cmdRelease);
+                logger.DebugFormat("DetectCentosRedHat: host: {0}, username: {1}. Connected but failed to run [{2}] command", m_ipaddr.ToString(), cred.Key, cmdRelease);
 
                 logger.DebugFormat("[{0}] exit status [{1}] ", cmdRelease, commandRelease.ExitStatus);
                 logger.DebugFormat("[{0}] error [{1}] ", cmdRelease, commandRelease.Error);
@@ -395,32 +395,32 @@ namespace dradaria.agent.module.asset {
             }
             catch(Exception ex)
             {
-              logger.DebugFormat("DetectCenotsRedHat: host: {0}, username: {1}. Connected but failed to run [{2}] command Exception {3}", m_ipaddr.ToString(), cred.Key, cmdRelease, ex.Message);
+              logger.DebugFormat("DetectCentosRedHat: host: {0}, username: {1}. Connected but failed to run [{2}] command Exception {3}", m_ipaddr.ToString(), cred.Key, cmdRelease, ex.Message);
             }
 
             // Disconnect
-            logger.DebugFormat("DetectCenotsRedHat: host: {0}, username: {1} Disconneting.", m_ipaddr.ToString(), cred.Key);
+            logger.DebugFormat("DetectCentosRedHat: host: {0}, username: {1} Disconneting.", m_ipaddr.ToString(), cred.Key);
             sshc.Disconnect();
             sshUser = cred.Key;
             sshPass = cred.Value;
           }
           else
           {
-            logger.DebugFormat("DetectCenotsRedHat: Failed to connect using SSH");
+            logger.DebugFormat("DetectCentosRedHat: Failed to connect using SSH");
           }
         }
       }
       catch(Exception ex)
       {
-        logger.DebugFormat("DetectCenotsRedHat: host: {0}, username: {1}, exception: {2}", m_ipaddr.ToString(), cred.Key, ex.Message);
+        logger.DebugFormat("DetectCentosRedHat: host: {0}, username: {1}, exception: {2}", m_ipaddr.ToString(), cred.Key, ex.Message);
       }
-      if(!isCenotsRedHat)
+      if(!isCentosRedHat)
       {
-        logger.DebugFormat("DetectCenotsRedHat: host: {0}, username: {1}. unable to detect Redhat or centos", m_ipaddr.ToString(), cred.Key);
+        logger.DebugFormat("DetectCentosRedHat: host: {0}, username: {1}. unable to detect Redhat or centos", m_ipaddr.ToString(), cred.Key);
         return false;
       }
       linuxInfo = new LinuxInfo();
-      logger.DebugFormat("DetectCenotsRedHat: host: {0}, username: {1}. Cenots|RedHat!", m_ipaddr.ToString(), cred.Key);
+      logger.DebugFormat("DetectCentosRedHat: host: {0}, username: {1}. Centos|RedHat!", m_ipaddr.ToString(), cred.Key);
 
       linuxInfo.ReportedOs = GetReportedOs(linuxName, linuxVersion, systemType, serverType);
       linuxInfo.OsName = linuxName;
@@ -444,14 +444,14 @@ namespace dradaria.agent.module.asset {
       // Pass the SSH credentials through to the caller in a CimData object
       if(!string.IsNullOrEmpty(sshUser) || !string.IsNullOrEmpty(sshPass))
       {
-        logger.DebugFormat("DetectCenotsRedHat: host: {0}, username: {1}. Cenots|RedHat Detected! returing SSHCredentialKeys ", m_ipaddr.ToString(), cred.Key);
+        logger.DebugFormat("DetectCentosRedHat: host: {0}, username: {1}. Centos|RedHat Detected! returing SSHCredentialKeys ", m_ipaddr.ToString(), cred.Key);
         var loginInfo = new Dictionary<string, string>();
         CimHelper.AddDataValue(loginInfo, "UserName", sshUser);
         CimHelper.AddDataValue(loginInfo, "Password", sshPass);
         CimHelper.AddCimDataTable(this.tCims, "Login_Info", SSHCredentialKeys.FIELDS, SSHCredentialKeys.KEYS, loginInfo);
       }
 
-      logger.DebugFormat("DetectCenotsRedHat: host: {0}, username: {1}. Cenots|RedHat Detected! ReportedOs: [{2}],OsArchitecture [{3}],OsType [{4}]Version [{5}],serverType [{6}] ", m_ipaddr.ToString(), cred.Key, linuxInfo.ReportedOs, linuxInfo.OsArchitecture, linuxInfo.OsType, linuxInfo.Version, linuxInfo.OtherTypeDescription);
+      logger.DebugFormat("DetectCentosRedHat: host: {0}, username: {1}. Centos|RedHat Detected! ReportedOs: [{2}],OsArchitecture [{3}],OsType [{4}]Version [{5}],serverType [{6}] ", m_ipaddr.ToString(), cred.Key, linuxInfo.ReportedOs, linuxInfo.OsArchitecture, linuxInfo.OsType, linuxInfo.Version, linuxInfo.OtherTypeDescription);
       return true;
     }
 
@@ -476,10 +476,10 @@ namespace dradaria.agent.module.asset {
       try
       {
         logger.DebugFormat("DetectSUSE: SSH using user:{0} password [{1}]", cred.Key, "**********");
-        KeyboardInteractiveAuthenticationMethod keybA = new KeyboardInteractiveAuthenticationMethod(cred.Key);
+        KeyboardInteractiveAuthenticationMethod keyboardAuth = new KeyboardInteractiveAuthenticationMethod(cred.Key);
         passwordSsh = cred.Value;
-        keybA.AuthenticationPrompt += HandleKeyEvent;
-        ConnectionInfo connectionInfo = new ConnectionInfo(m_ipaddr.ToString(), cred.Key, keybA);
+        keyboardAuth.AuthenticationPrompt += HandleKeyEvent;
+        ConnectionInfo connectionInfo = new ConnectionInfo(m_ipaddr.ToString(), cred.Key, keyboardAuth);
         SshClient sshc = new SshClient(connectionInfo);
         try
         {

@@ -15,7 +15,7 @@ namespace dradaria.agent.module.asset {
     public partial class NAAssetScanner {
         private bool PopulateSNMPMAD ( ) {
             List < Dictionary < string , string > > tsData = null;
-            long lTotalMemory = 0;
+            long capacityBytes = 0;
             string strType = null;
             bool retValue = false;
             Dictionary < string , string > tdsPara = null;
@@ -37,8 +37,8 @@ namespace dradaria.agent.module.asset {
                                 tdsPara = new Dictionary < string , string > ( );
                                 CimHelper.AddDataValue ( tdsPara , "UniqueID" , mad [ "Description" ] );
                                 CimHelper.AddDataValue ( tdsPara , "Capabilities" , mad [ "Capability" ].Equals ( "1" ) ? "readWrite" : "readOnly" );
-                                lTotalMemory = long.Parse ( mad [ "Capacity" ] ) > 0 ? long.Parse ( mad [ "Capacity" ] ) * 1024 : 0;
-                                CimHelper.AddDataValue ( tdsPara , "Capacity" , lTotalMemory.ToString ( ) ); //*1024 to convert to byte
+                                capacityBytes = long.Parse ( mad [ "Capacity" ] ) > 0 ? long.Parse ( mad [ "Capacity" ] ) * 1024 : 0;
+                                CimHelper.AddDataValue ( tdsPara , "Capacity" , capacityBytes.ToString ( ) ); //*1024 to convert to byte
 
                                 strType = null;
                                 switch ( mad [ "Type" ] [ 0 ] ) {
@@ -160,7 +160,7 @@ namespace dradaria.agent.module.asset {
 
         private bool PopulateSNMPLD ( ) {
             List < Dictionary < string , string > > tsData = null;
-            long lTotalMemory = 0;
+            long capacityBytes = 0;
             bool retValue = false;
             Dictionary < string , string > tdsPara = null;
             string uniqueId = "";
@@ -181,8 +181,8 @@ namespace dradaria.agent.module.asset {
                             try {
                                 tdsPara = new Dictionary < string , string > ( );
                                 CimHelper.AddDataValue ( tdsPara , "VolumeName" , ld [ "Volumn" ] );
-                                lTotalMemory = long.Parse ( ld [ "UnitCount" ] ) * long.Parse ( ld [ "UnitSize" ] ); // total available size in bytes
-                                CimHelper.AddDataValue ( tdsPara , "MaxCapacity" , lTotalMemory.ToString ( ) );
+                                capacityBytes = long.Parse ( ld [ "UnitCount" ] ) * long.Parse ( ld [ "UnitSize" ] ); // total available size in bytes
+                                CimHelper.AddDataValue ( tdsPara , "MaxCapacity" , capacityBytes.ToString ( ) );
                                 CimHelper.AddDataValue ( tdsPara , "DriveType" , MapDriveType ( ld [ "DriveType" ] ) );
                                 CimHelper.AddDataValue ( tdsPara , "StorageSNMPIndex" , ld [ "Index" ] );
                                 uniqueId = "";

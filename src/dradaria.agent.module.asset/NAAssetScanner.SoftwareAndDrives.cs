@@ -154,12 +154,12 @@ namespace dradaria.agent.module.asset
                 m_history += "data_folder ";
                 if (NAScanEngineStatus.Succeeded == wmiScanStatus && wmiResults.ContainsKey(NAWmiProbe.WMI_QUERIES.REG_DotNetDWORD))
                 {
-                    ArrayList alShares = wmiResults[NAWmiProbe.WMI_QUERIES.REG_DotNetDWORD];
-                    if (alShares != null)
+                    ArrayList alDotNetVersions = wmiResults[NAWmiProbe.WMI_QUERIES.REG_DotNetDWORD];
+                    if (alDotNetVersions != null)
                     {
-                        if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: WMI_QUERIES.REG_DotNetDWORD({1})", m_ScanIP, alShares.Count);
+                        if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: WMI_QUERIES.REG_DotNetDWORD({1})", m_ScanIP, alDotNetVersions.Count);
                         List<Dictionary<string, string>> dotNetVersionRecords = new List<Dictionary<string, string>>();
-                        foreach (NAProbeResults<string, string> values in alShares)
+                        foreach (NAProbeResults<string, string> values in alDotNetVersions)
                         {
                             try
                             {
@@ -316,14 +316,14 @@ namespace dradaria.agent.module.asset
                         if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: WMI_QUERIES.WQL_Win32_QuickFixEngineering({1})", m_ScanIP, alPatchOthers.Count);
                         List<Dictionary<String, String>> patchOtherRecords = new List<Dictionary<String, String>>();
                         String desc = null;
-                        String hotFixDesc = null;
+                        String hotFixId = null;
                         String installDateStr = "";
                         foreach (NAProbeResults<String, String> values in alPatchOthers)
                         {
                             try
                             {
                                 desc = values["Description"];
-                                hotFixDesc = values["HotFixID"];
+                                hotFixId = values["HotFixID"];
                                 installDateStr = values["InstallDate"];
                                 String installDate = null;
                                 if (!String.IsNullOrEmpty(installDateStr))
@@ -343,16 +343,16 @@ namespace dradaria.agent.module.asset
                                     logger.TraceFormat("PopulateWMIApplication: Unrecognized date format found [{0}], ignoring value.", values["InstallDate"]);
                                 }
 
-                                if (!String.IsNullOrEmpty(desc) && !String.IsNullOrEmpty(hotFixDesc) && hotFixDesc.StartsWith("KB") && !desc.Contains("(KB"))
+                                if (!String.IsNullOrEmpty(desc) && !String.IsNullOrEmpty(hotFixId) && hotFixId.StartsWith("KB") && !desc.Contains("(KB"))
                                 {
-                                    desc = String.Format("{0} ({1})", desc, hotFixDesc);
+                                    desc = String.Format("{0} ({1})", desc, hotFixId);
                                 }
 
-                                if (!String.IsNullOrEmpty(desc) || !String.IsNullOrEmpty(hotFixDesc))
+                                if (!String.IsNullOrEmpty(desc) || !String.IsNullOrEmpty(hotFixId))
                                 {
                                     Dictionary<String, String> patchOtherFieldValues = new Dictionary<String, String>();
                                     CimHelper.AddDataValue(patchOtherFieldValues, CimPatchOtherKeys.FIELD_DESCRIPTION, desc);
-                                    CimHelper.AddDataValue(patchOtherFieldValues, CimPatchOtherKeys.FIELD_KB_ARTICLE_IDS, hotFixDesc);
+                                    CimHelper.AddDataValue(patchOtherFieldValues, CimPatchOtherKeys.FIELD_KB_ARTICLE_IDS, hotFixId);
                                     CimHelper.AddDataValue(patchOtherFieldValues, CimPatchOtherKeys.FIELD_TITLE, desc);
                                     CimHelper.AddDataValue(patchOtherFieldValues, CimPatchOtherKeys.FIELD_MORE_INFO_URLS, values["Caption"]);
                                     CimHelper.AddDataValue(patchOtherFieldValues, CimPatchOtherKeys.FIELD_INSTALLED_DATE, installDate);
@@ -446,11 +446,11 @@ namespace dradaria.agent.module.asset
                 {
                     if (wmiResults != null && wmiResults.ContainsKey(NAWmiProbe.WMI_QUERIES.WQL_Win32_DiskDrive))
                     {
-                        ArrayList alMADs1 = wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_DiskDrive];
-                        if (alMADs1 != null)
+                        ArrayList alDiskDrives = wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_DiskDrive];
+                        if (alDiskDrives != null)
                         {
-                            if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: WMI_QUERIES.WQL_Win32_DiskDrive({1})", m_ScanIP, alMADs1.Count);
-                            foreach (NAProbeResults<string, string> values in alMADs1)
+                            if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: WMI_QUERIES.WQL_Win32_DiskDrive({1})", m_ScanIP, alDiskDrives.Count);
+                            foreach (NAProbeResults<string, string> values in alDiskDrives)
                             {
                                 try
                                 {
@@ -477,11 +477,11 @@ namespace dradaria.agent.module.asset
                     }
                     if (wmiResults != null && wmiResults.ContainsKey(NAWmiProbe.WMI_QUERIES.WQL_Win32_CDROMDrive))
                     {
-                        ArrayList alMADs2 = wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_CDROMDrive];
-                        if (alMADs2 != null)
+                        ArrayList alCdromDrives = wmiResults[NAWmiProbe.WMI_QUERIES.WQL_Win32_CDROMDrive];
+                        if (alCdromDrives != null)
                         {
-                            if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: WMI_QUERIES.WQL_Win32_CDROMDrive({1})", m_ScanIP, alMADs2.Count);
-                            foreach (NAProbeResults<string, string> values in alMADs2)
+                            if (logger.IsDebugEnabled) logger.DebugFormat("{0} PrepareData: WMI_QUERIES.WQL_Win32_CDROMDrive({1})", m_ScanIP, alCdromDrives.Count);
+                            foreach (NAProbeResults<string, string> values in alCdromDrives)
                             {
                                 try
                                 {

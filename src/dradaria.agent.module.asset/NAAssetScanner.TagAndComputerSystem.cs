@@ -129,10 +129,10 @@ namespace dradaria.agent.module.asset
                     Guid guid = Guid.NewGuid();
                     DateTime today = DateTime.Now;
                     string format = "yyyyMMdd-HHmmss";
-                    string n = today.ToString(format);
+                    string timestamp = today.ToString(format);
 
                     UUIDstring = guid.ToString();
-                    UUIDstring += "-" + n;
+                    UUIDstring += "-" + timestamp;
                     UUID = UUIDstring;
                     if (logger != null)
                     {
@@ -201,8 +201,8 @@ namespace dradaria.agent.module.asset
 
     public event NAAssetScannerCompleteHandler OnNAAssetScannerComplete
 		{
-			add { scanCompleteHandler = (NAAssetScannerCompleteHandler)Delegate.Combine(scanCompleteHandler, value); }
-			remove { scanCompleteHandler = (NAAssetScannerCompleteHandler)Delegate.Remove(scanCompleteHandler, value); }
+			add { scanCompleteHandler += value; }
+			remove { scanCompleteHandler -= value; }
 		}
 		
 		public T_CimData[] TCIM

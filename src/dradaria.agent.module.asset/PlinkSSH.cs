@@ -46,8 +46,8 @@ namespace dradaria.agent.module.asset
             Thread errorReader = AsyncReadFeedback(process.StandardError);
 
             StreamWriter streamWriter = process.StandardInput;
-            DateTime fiveMinutesFromNowUtc = DateTime.UtcNow;
-            while (output.Count == 0 && DateTime.UtcNow - fiveMinutesFromNowUtc < TimeSpan.FromMinutes(5))
+            DateTime waitStartUtc = DateTime.UtcNow;
+            while (output.Count == 0 && DateTime.UtcNow - waitStartUtc < TimeSpan.FromMinutes(5))
             {
                 //Wait for output while having a 5 minute timeout.
                 Thread.Sleep(10);
