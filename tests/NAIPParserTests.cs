@@ -20,6 +20,7 @@ namespace Tests
         {
             Assert.Equal(new[] { "10.1.2.3" }, Parse("10.1.2.3", null));
             Assert.Equal(new[] { "10.1.2.253", "10.1.2.254" }, Parse("10.1.2.253-255", null));
+            Assert.Equal(new[] { "255.255.255.253", "255.255.255.254" }, Parse("255.255.255.253-255", null));
         }
 
         [Fact]
@@ -30,6 +31,9 @@ namespace Tests
             Assert.Equal("192.168.5.1", cidr.First());
             Assert.Equal("192.168.5.254", cidr.Last());
             Assert.Equal(new[] { "192.168.5.72", "192.168.5.73", "192.168.5.74", "192.168.5.75" }, Parse("192.168.5.74", "255.255.255.252"));
+            Assert.Equal(new[] { "192.168.5.74" }, Parse("192.168.5.74", "32"));
+            Assert.Equal(new[] { "192.168.5.74", "192.168.5.75" }, Parse("192.168.5.75", "31"));
+            Assert.Equal(new[] { "255.255.255.252", "255.255.255.253", "255.255.255.254" }, Parse("255.255.255.254", "30"));
         }
 
         [Fact]
@@ -41,6 +45,7 @@ namespace Tests
         [Theory]
         [InlineData("10.0.0.300-2", null)]
         [InlineData("10.0.0.9-3", null)]
+        [InlineData("10.0.0.250-300", null)]
         [InlineData("10.0.0.1-5", "24")]
         [InlineData("10.0.0.1", "not-a-mask")]
         public void ErrorCases(string range, string netmask)

@@ -3,9 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Threading;
 using dradaria.agent.framework;
 using dradaria.agent.framework.serverproxy;
 using dradaria.agent.framework.Threading;
+using dradaria.agent.framework.util;
 using dradaria.agent.module.asset;
 using Xunit;
 
@@ -42,6 +45,25 @@ namespace Tests
         }
 
         [Fact]
+        public void StopComingAfterTheItemFinishedLeavesThePoolRunningWork()
+        {
+            var pool = (NASmartThreadPool)Activator.CreateInstance(typeof(NASmartThreadPool), BindingFlags.Instance | BindingFlags.NonPublic, null,
+                new object[] { 60000, 1, new AgentLog(log4net.LogManager.GetLogger(typeof(RangeJobTests))) }, null);
+            var first = new NASWorkItemInfo();
+            var firstDone = new ManualResetEvent(false);
+            var secondDone = new ManualResetEvent(false);
+            pool.QueueWorkItem(first, o => firstDone.Set());
+            Assert.True(firstDone.WaitOne(5000));
+            Thread.Sleep(500); // its thread now waits for work
+
+            pool.StopThreadWithName(first.ThreadName);
+            Thread.Sleep(500);
+            pool.QueueWorkItem(new NASWorkItemInfo(), o => secondDone.Set());
+
+            Assert.True(secondDone.WaitOne(5000));
+        }
+
+        [Fact]
         public void BadRangeEndsInTheJobsError()
         {
             var responses = new Job("10.0.0.300-2").Run();
@@ -51,10 +73,15 @@ namespace Tests
             Assert.Contains("10.0.0.300-2", only.ErrorMessage);
         }
 
-        [Fact]
-        public void MissingRangeEndsInTheJobsError()
+        [Theory]
+        [InlineData(Keys.ASSET_DISCO_IPRANGE)]
+        [InlineData(Keys.ASSET_DISCO_JOBNAME)]
+        [InlineData(Keys.ASSET_DISCO_PROPERTY)]
+        public void MissingParameterEndsInTheJobsError(string key)
         {
-            var responses = new Job(null).Run();
+            var job = new Job("127.0.0.7");
+            job.Task.Remove(key);
+            var responses = job.Run();
 
             var only = Assert.Single(responses);
             Assert.StartsWith("NAAssetMgr Run: bad parameters", only.ErrorMessage);

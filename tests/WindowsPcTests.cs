@@ -39,6 +39,7 @@ namespace Tests
             Assert.Equal(new[] { "NVMe Samsung SSD 980 500GB", "ST1000DM010-2EP102" }, Job.Values(asset, "MediaAccessDevice", "Model"));
             Assert.Equal(new[] { "\"spoolsv.exe\"", "\"sqlservr.exe\"" }, Job.Values(asset, "CIMService", "ExecutableName"));
             Assert.DoesNotContain(Job.Values(asset, "Application", "DisplayName"), n => n.StartsWith("Security Update") || n == "");
+            Assert.Contains("Google Chrome", Job.Values(asset, "Application", "DisplayName"));
             Assert.Equal(new[] { "SQLEXPRESS" }, Job.Values(asset, "sql_wmi_commands", "instancename"));
             Assert.Equal(new[] { "True" }, Job.Values(asset, "cimdiscoveryhealth", "wmi"));
             Assert.Equal(new[] { "True" }, Job.Values(asset, "cimdiscoveryhealth", "registryqueries"));
@@ -84,6 +85,7 @@ namespace Tests
         [InlineData(@"""C:\Program Files\Microsoft SQL Server\MSSQL\Binn\sqlservr.exe"" -sSQLEXPRESS", "\"sqlservr.exe\"")]
         [InlineData("", "")]
         [InlineData("svchost.exe -k netsvcs", "\"svchost.exe\"")]
+        [InlineData(@"""C:\Apps\tool.exe", "\"tool.exe\"")]
         public void GetExeNameTakesTheFileOfAServicePath(string path, string expected)
         {
             Assert.Equal(expected, NAAssetScanner.GetExeName(path, Log));
@@ -106,6 +108,7 @@ namespace Tests
         [InlineData("C:/tools/run.exe -x", "\"run.exe\"")]
         [InlineData("beep.sys", "\"beep.sys\"")]
         [InlineData("start.bat now", "\"start.bat\"")]
+        [InlineData("C:/drivers/beep.dll", "\"beep.dll\"")]
         public void ParsExeFindsTheExecutableByItsExtension(string path, string expected)
         {
             Assert.Equal(expected, NAAssetScanner.ParsExe(path, Log));

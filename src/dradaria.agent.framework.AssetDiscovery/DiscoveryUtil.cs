@@ -13,7 +13,7 @@ namespace dradaria.agent.framework.AssetDiscovery
             if (string.IsNullOrEmpty(displayName))
                 return string.Empty;
             StringBuilder name = new StringBuilder();
-            foreach (char c in displayName.Trim())
+            foreach (char c in displayName)
             {
                 if (char.IsControl(c))
                     continue;
@@ -21,9 +21,10 @@ namespace dradaria.agent.framework.AssetDiscovery
                     continue;
                 name.Append(char.IsWhiteSpace(c) ? ' ' : c);
             }
-            if (name.ToString() != displayName && logger.IsDebugEnabled)
-                logger.DebugFormat("CleanupApplicationDisplayName: [{0}] -> [{1}]", displayName, name);
-            return name.ToString();
+            string cleaned = name.ToString().Trim();
+            if (cleaned != displayName && logger.IsDebugEnabled)
+                logger.DebugFormat("CleanupApplicationDisplayName: [{0}] -> [{1}]", displayName, cleaned);
+            return cleaned;
         }
     }
 }

@@ -82,7 +82,16 @@ namespace dradaria.agent.framework.Threading
                     while (m_queue.Count == 0)
                     {
                         m_idleThreads++;
-                        bool signalled = Monitor.Wait(m_queue, m_idleTimeout);
+                        bool signalled = true;
+                        try
+                        {
+                            signalled = Monitor.Wait(m_queue, m_idleTimeout);
+                        }
+                        catch (ThreadAbortException)
+                        {
+                            // a stop that came after this thread's item had finished
+                            Thread.ResetAbort();
+                        }
                         m_idleThreads--;
                         if (!signalled && m_queue.Count == 0)
                         {

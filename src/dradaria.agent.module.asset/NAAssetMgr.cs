@@ -133,7 +133,7 @@ namespace dradaria.agent.module.asset
 				}
 			}
 
-			if (m_jobName.Equals(ASSET_DISCO_JOBNAME_PROBE_TAG))
+			if (ASSET_DISCO_JOBNAME_PROBE_TAG.Equals(m_jobName))
 			{
 				try
 				{
@@ -228,7 +228,7 @@ namespace dradaria.agent.module.asset
 			}
 			else
 			{
-				if (m_jobName.Equals(ASSET_DISCO_JOBNAME_PROBE_TOPOLOGY))
+				if (ASSET_DISCO_JOBNAME_PROBE_TOPOLOGY.Equals(m_jobName))
 				{
 					Logger.InfoFormat("NAAssetMgr Scan: Running Probe Topology v2");
 				}
@@ -270,7 +270,7 @@ namespace dradaria.agent.module.asset
 				}
 
 				// Build a ArrayList with T_MIB in it
-				if (m_prop.ContainsKey("SNMPEnabled") && bool.Parse((String)m_prop["SNMPEnabled"]))
+				if (m_prop != null && m_prop.ContainsKey("SNMPEnabled") && bool.Parse((String)m_prop["SNMPEnabled"]))
 				{
 					if (ht.Contains(Keys.ASSET_DISCO_MIBOID))
 					{

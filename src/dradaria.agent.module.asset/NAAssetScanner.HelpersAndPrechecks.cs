@@ -85,6 +85,8 @@ namespace dradaria.agent.module.asset
 			} finally {
 				if (stream != null) {
 					stream.Close();
+				}
+				if (client != null) {
 					client.Close();
 				}
 			}
@@ -361,7 +363,7 @@ namespace dradaria.agent.module.asset
                 int iEndIndex = strFullPath.IndexOf('\"', 1);
                 if (-1 == iEndIndex) iEndIndex = strFullPath.Length;//weird case
 
-                int iLastIndex = strFullPath.LastIndexOf('\\', iEndIndex);
+                int iLastIndex = strFullPath.LastIndexOf('\\', iEndIndex - 1);
                 iLastIndex = (-1 == iLastIndex) ? 0 : iLastIndex;
 
                 int iExeNameLength = (iEndIndex - iLastIndex) - 1;
@@ -494,10 +496,10 @@ namespace dradaria.agent.module.asset
                             int index = strFullPath.LastIndexOfAny(System.IO.Path.GetInvalidFileNameChars());
                             if (index >= 0)
                             {
-                                int len = (strFullPath.Length - 1) - index - 1;
+                                int len = strFullPath.Length - index - 1;
                                 fileName = strFullPath.Substring(index + 1, len);
                             }
-                            else { fileName = strFullPath.Substring(0, strFullPath.Length - 1); }
+                            else { fileName = strFullPath; }
                         }
                     }
 

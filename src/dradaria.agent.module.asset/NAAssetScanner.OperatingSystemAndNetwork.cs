@@ -479,7 +479,7 @@ namespace dradaria.agent.module.asset
                         }
                         else
                         {
-                            os1 = reportedOs;
+                            CimHelper.AddDataValue(theOSData, CimHelper.REPORTEDOS, reportedOs);
                         }
                     }
 

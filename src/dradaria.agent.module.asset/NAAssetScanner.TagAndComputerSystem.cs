@@ -176,7 +176,7 @@ namespace dradaria.agent.module.asset
                     }
                 }
                 di = Directory.GetParent(path);
-                if (logger != null)
+                if (logger != null && di != null)
                 {
                     logger.DebugFormat(di.FullName);
                 }

@@ -177,7 +177,7 @@ namespace dradaria.agent.module.asset
                         AuthenticationTypes.Secure))
                 {
                     //ADSI all checks out, begin searching
-                    DirectorySearcher DS = new DirectorySearcher(computers);
+                    using DirectorySearcher DS = new DirectorySearcher(computers);
                     DS.SearchScope = SearchScope.Subtree;
                     DS.Filter = "(objectClass=computer)";
                     DS.PropertiesToLoad.Add("Name");
@@ -186,7 +186,7 @@ namespace dradaria.agent.module.asset
                     DS.PropertiesToLoad.Add("operatingSystemServicePack");
 
                     //get the results here.
-                    SearchResultCollection results = DS.FindAll();
+                    using SearchResultCollection results = DS.FindAll();
                     if (results != null)
                     {
                         if (logger.IsDebugEnabled)

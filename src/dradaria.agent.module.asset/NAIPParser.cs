@@ -43,7 +43,7 @@ namespace dradaria.agent.module.asset {
                 r  = new Regex (VALIDIPRULE);
                 
                 if ( netmask != null ) { 
-                    if ( UInt32.TryParse( netmask, out uintNetmask ) && uintNetmask <= 30 )  {
+                    if ( UInt32.TryParse( netmask, out uintNetmask ) && uintNetmask <= 32 )  {
                         if ( Logger.IsDebugEnabled ) {
                             Logger.DebugFormat("Parse: netmask({0}) is a valid CIDR netmask", uintNetmask );
                         }
@@ -100,7 +100,7 @@ namespace dradaria.agent.module.asset {
                                 return false;
                             }
                             end = Convert.ToInt32 (aMatch.Groups ["range"].Value);
-                            if ( end < iparray[3] ) {
+                            if ( end < iparray[3] || end > 255 ) {
                                 if ( Logger.IsDebugEnabled ) {
                                     Logger.DebugFormat("NAIPParser:Parse: begin octet ({0})has to be less then or equal to end octet ({1})", iparray[3], end );
                                 }
@@ -112,7 +112,9 @@ namespace dradaria.agent.module.asset {
                                 if ( iparray [3] != 0 && iparray [3] != 255 ) {   
                                     ipList.Add (newip);                                        
                                 }
-                                newip = IncrementIP (ref iparray);
+                                if ( iend < end ) {
+                                    newip = IncrementIP (ref iparray);
+                                }
                             }                          
                         } else if ( useNetmask ) {
                           
@@ -128,7 +130,9 @@ namespace dradaria.agent.module.asset {
                                         ipList.Add (newip);    
                                     }                                
                                 }                               
-                                newip = IncrementIP (ref iparray);
+                                if ( iend < end ) {
+                                    newip = IncrementIP (ref iparray);
+                                }
                             }
 
                         } else {

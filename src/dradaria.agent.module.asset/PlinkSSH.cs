@@ -34,7 +34,7 @@ namespace dradaria.agent.module.asset
             processInfo.RedirectStandardOutput = true;
             processInfo.RedirectStandardInput = true;
             processInfo.Arguments = string.Format("-ssh {0} -pw {1}", QuoteArgument(userName + "@" + remoteHost), QuoteArgument(password));
-            Process process = Process.Start(processInfo);
+            using Process process = Process.Start(processInfo);
             if (process == null)
             {
                 logger.ErrorFormat("Plink failed to start");

@@ -132,7 +132,7 @@ namespace dradaria.agent.module.asset
                 {
                     if (logger != null)
                     {
-                        logger.DebugFormat("{0} PrepareData, Skipping PopulateproductNumber {1}", m_ScanIP);
+                        logger.DebugFormat("{0} PrepareData, Skipping PopulateproductNumber", m_ScanIP);
                     }
                 }
                 else
@@ -218,7 +218,7 @@ namespace dradaria.agent.module.asset
                 {
                     if (logger != null)
                     {
-                        logger.DebugFormat("{0} PrepareData, Skipping PopulatePNPDeviceID {1}", m_ScanIP);
+                        logger.DebugFormat("{0} PrepareData, Skipping PopulatePNPDeviceID", m_ScanIP);
                     }
                 }
                 else

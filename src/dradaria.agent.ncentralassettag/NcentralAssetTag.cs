@@ -110,12 +110,16 @@ namespace dradaria.agent.ncentralassettag
         internal static string ReadWmiTag(ManagementScope scope)
         {
             ObjectQuery query = new ObjectQuery("SELECT Id, UUID FROM " + WMI_CLASS);
-            foreach (ManagementBaseObject instance in new ManagementObjectSearcher(scope, query).Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+            using (ManagementObjectCollection instances = searcher.Get())
             {
-                object id = instance["Id"];
-                object uuid = instance["UUID"];
-                if (id != null && WMI_ID == id.ToString().Trim() && uuid != null)
-                    return uuid.ToString();
+                foreach (ManagementBaseObject instance in instances)
+                {
+                    object id = instance["Id"];
+                    object uuid = instance["UUID"];
+                    if (id != null && WMI_ID == id.ToString().Trim() && uuid != null)
+                        return uuid.ToString();
+                }
             }
             return string.Empty;
         }

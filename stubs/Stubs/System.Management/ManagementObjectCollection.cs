@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace System.Management
 {
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> m_objects;
 
@@ -16,6 +16,10 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return m_objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
